@@ -1,4 +1,3 @@
-using InvBase;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using ESWhatsAppService;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DalvaTix.Models;
