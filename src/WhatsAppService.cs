@@ -1813,10 +1813,9 @@ namespace DalvaTix
                     lObj.mStrResponse = lib.PostRequest(apiUrl, json, lObj.gFillRacksUserType);
                     if (lObj.mStatusCode == 200 && JsonConvert.DeserializeObject<FillTrackAPIResponse>(lObj.mStrResponse).code == 200)
                     {
-                        // The match uses the buyer code from the work table, which holds
-                        // acm.altercode, against d.acno. Rows mark as sent only where those two
-                        // values coincide.
-                        string updquery = "Update d set d.syncMark = '#' from DispatchStmt d with(nolock)  inner join  " + tempTableBatch + " z with(nolock) on d.tagno = z.delivery_number and d.acno = z.delivery_buyercode and d.vno = z.delivery_invoicebarcode ";
+                        // The work table's buyer code is acm.altercode, so it is matched through
+                        // the buyer's account (d.acno).
+                        string updquery = "Update d set d.syncMark = '#' from DispatchStmt d with(nolock)  inner join  " + tempTableBatch + " z with(nolock) on d.tagno = z.delivery_number and d.vno = z.delivery_invoicebarcode inner join acm a with(nolock) on a.code = d.acno and a.altercode = z.delivery_buyercode ";
                         sqf.ExecuteQuery(updquery);
                         lib.CreateErroLog("CreateDelivery Response----------" + lObj.mStatusCode.ToString() + System.Environment.NewLine + lObj.mStrResponse + System.Environment.NewLine + "----------Request---------- " + System.Environment.NewLine + json
                                             , "Last_CreateDeliverySync.txt");

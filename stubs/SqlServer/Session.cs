@@ -209,6 +209,7 @@ sealed class Session : IDisposable
             w.Message(true, number, 1, 16, message);
             w.Done(0x0002, 0);
             errors.Add(message);
+            Console.Error.WriteLine("error " + number + ": " + message + Environment.NewLine + "  in: " + sql.Trim());
         }
         pendingDone = null;
         return errors;

@@ -66,4 +66,8 @@ BEGIN
     CREATE CAST (varchar AS numeric) WITH INOUT AS ASSIGNMENT;
     CREATE CAST (text AS numeric) WITH INOUT AS ASSIGNMENT;
   END IF;
+  IF NOT EXISTS (SELECT 1 FROM pg_cast WHERE castsource = 'text'::regtype AND casttarget = 'timestamp'::regtype) THEN
+    CREATE CAST (text AS timestamp) WITH INOUT AS ASSIGNMENT;
+    CREATE CAST (varchar AS timestamp) WITH INOUT AS ASSIGNMENT;
+  END IF;
 END $$;
