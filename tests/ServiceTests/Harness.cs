@@ -38,7 +38,7 @@ static class StandIns
 }
 
 /// <summary>A database of its own for one test, made and filled through the SQL Server stand-in.</summary>
-sealed class TestDatabase
+public sealed class TestDatabase
 {
     public readonly string Name = "t_" + Guid.NewGuid().ToString("N")[..12];
 
@@ -116,7 +116,7 @@ static class Platform
 }
 
 /// <summary>The built service in a folder of its own, started and stopped with mono-service.</summary>
-sealed class ServiceRun : IDisposable
+public sealed class ServiceRun : IDisposable
 {
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "whatsapp-" + Guid.NewGuid().ToString("N")[..12]);
     string Lock => Path.Combine(Folder, "service.lock");
