@@ -197,7 +197,7 @@ sealed class Session : IDisposable
             if (pendingDone is { } last) w.Done(last.status, last.count);
             else w.Done(0, 0);
         }
-        catch (Exception e) when (e is TsqlException or PostgresException or NpgsqlException or InvalidCastException or OverflowException)
+        catch (Exception e)
         {
             if (pendingDone is { } previous) w.Done((ushort)(previous.status | 0x0001), previous.count);
             var (number, message) = e switch

@@ -290,7 +290,7 @@ sealed class TdsReader
             case Column.Flt4: return (double)BitConverter.Int32BitsToSingle(Int32());
             case Column.Flt8: return BitConverter.Int64BitsToDouble(Int64());
             case Column.DateTime: return DateTimeValue();
-            case Column.Money: return MoneyValue(8);
+            case Column.Money: return MoneyValue();
             case Column.Money4: return (decimal)Int32() / 10000m;
             case Column.DateTime4: { int days = UInt16(); int minutes = UInt16(); return new DateTime(1900, 1, 1).AddDays(days).AddMinutes(minutes); }
             case Column.NVarChar: case Column.NChar: case Column.BigVarChar: case Column.BigChar:
@@ -311,7 +311,7 @@ sealed class TdsReader
             case Column.DateTimeN:
                 if (length == 4) { int days = UInt16(); int minutes = UInt16(); return new DateTime(1900, 1, 1).AddDays(days).AddMinutes(minutes); }
                 return DateTimeValue();
-            case Column.MoneyN: return length == 4 ? (decimal)Int32() / 10000m : MoneyValue(8);
+            case Column.MoneyN: return length == 4 ? (decimal)Int32() / 10000m : MoneyValue();
             case Column.Guid: return new Guid(Bytes(16));
             case Column.DateN: { var b = Bytes(3); return new DateTime(1, 1, 1).AddDays(b[0] | b[1] << 8 | b[2] << 16); }
             case Column.DecimalN: case Column.NumericN:
@@ -333,7 +333,7 @@ sealed class TdsReader
         return new DateTime(1900, 1, 1).AddDays(days).AddMilliseconds(Math.Round(ticks / 0.3));
     }
 
-    decimal MoneyValue(int _)
+    decimal MoneyValue()
     {
         long high = (uint)Int32();
         long low = (uint)Int32();

@@ -1,6 +1,5 @@
 // Part of the SQL Server stand-in: turns the service's T-SQL into PostgreSQL with the meaning it has
 // in SQL Server. Only the constructs that the service (and its schema) use are known here.
-using System.Globalization;
 using System.Text;
 
 namespace SqlServerStandIn;
@@ -672,6 +671,4 @@ static class Translator
         bool plain = lower.Length > 0 && (char.IsLetter(lower[0]) || lower[0] == '_') && lower.All(c => char.IsLetterOrDigit(c) || c == '_');
         return plain && !PgReserved.Contains(lower) ? lower : "\"" + lower.Replace("\"", "\"\"") + "\"";
     }
-
-    public static string FormatInvariant(decimal value) => value.ToString(CultureInfo.InvariantCulture);
 }
