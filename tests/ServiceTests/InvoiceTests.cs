@@ -50,6 +50,7 @@ INSERT INTO sp1gstsumm (vno, vdt, Vtype, GstS0, GstS5, GstS12, GstS18, GstS28, S
         var lines = first["invoicedetail"]!.AsArray();
         Assert.Equal(2, lines.Count);
         Assert.Equal(new[] { 101, 102 }, lines.Select(l => l!["productcode"]!.GetValue<int>()).OrderBy(c => c));
+        Assert.All(lines, l => Assert.Equal(112m, l!["totalproductamount"]!.GetValue<decimal>()));
         Assert.Single(invoices["2"]!["invoicedetail"]!.AsArray());
         Assert.Equal(82.60m, invoices["2"]!["amount"]!.GetValue<decimal>());
         Assert.Equal("#WHAP", SyncMisc(db, 1));

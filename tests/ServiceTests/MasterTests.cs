@@ -128,7 +128,7 @@ public class MasterTests : IClassFixture<MasterRun>
     }
 }
 
-public class MasterErrorTests
+public class MasterRuleTests
 {
     [Fact]
     public void ARejectedPostLeavesTheRecordsUnmarked()
@@ -153,5 +153,32 @@ public class MasterErrorTests
         using (var service = new ServiceRun(db.Name).Start()) service.WaitFor("WhatsAppMaster.txt", "Master Sync End");
         Assert.Equal("5+1", Platform.Read("schemes.json")!["102"]!["scheme_quantityschemes"]!.ToString());
         Assert.Equal(0, db.Scalar("select SyncSScm1 from itemextra where itemc = 101"));
+    }
+
+    [Fact]
+    public void WithoutInvoiceTrackingNoOrderStatusOrDeliveryIsSent()
+    {
+        var db = MasterRun.Seeded("platform-key");
+        db.Exec("DELETE FROM ModuleName WHERE mCaption = 'INVTK'");
+        Platform.Reset();
+        using (var service = new ServiceRun(db.Name).Start()) service.WaitFor("WhatsAppMaster.txt", "Master Sync End");
+        Assert.NotNull(Platform.Read("buyers.json"));
+        Assert.Null(Platform.Read("deliveries.json"));
+        Assert.Equal(DBNull.Value, db.Scalar("select synctag from BillTrackDet where Vno = 1"));
+        Assert.Equal(DBNull.Value, db.Scalar("select syncMark from DispatchStmt where TagNo = 300"));
+    }
+
+    [Fact]
+    public void AProductIsSentAgainOnlyWhenItsQuantityChanged()
+    {
+        var db = MasterRun.Seeded("platform-key");
+        Platform.Reset();
+        using (var service = new ServiceRun(db.Name).Start()) service.WaitFor("WhatsAppMaster.txt", "Master Sync End");
+        db.Exec("UPDATE item SET clqty = 39 WHERE code = 101");
+        Platform.Reset();
+        using (var service = new ServiceRun(db.Name).Start()) service.WaitFor("WhatsAppMaster.txt", "Master Sync End");
+        Assert.Equal(new[] { "101" }, Platform.Read("products.json")!.AsObject().Select(p => p.Key));
+        Assert.Equal(39.00m, db.Scalar("select QtyWHAPP from ItemAPISync where itemc = 101"));
+        Assert.Null(Platform.Read("buyers.json"));
     }
 }

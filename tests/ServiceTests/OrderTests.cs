@@ -114,4 +114,16 @@ public class OrderTests
         Assert.Equal(42, db.Scalar("select maxordno from control"));
         Assert.Equal("1", Platform.Order("PO-2")["erpreceived"]!.ToString());
     }
+
+    [Fact]
+    public void AnOrderAlreadyBookedFromTheWebShopIsMarkedAndNotBookedAgain()
+    {
+        var db = WithBuyers();
+        db.Exec("INSERT INTO PorderCount (OrdNo, Odt, CustOrdNo, acno, Sman, DownloadDate, Tag, OrdType, Narr1) VALUES (7, '09-Dec-2026', 'PO-1', 1, 0, '09-Dec-2026', 'N', 'MAGENTO', '')");
+        Download(db, Order("PO-1", "B001", "", ("101", 3, 25.50m, 20)));
+        Assert.Equal(1, db.Count("whatsAppOrderCount where Mark = '#'"));
+        Assert.Equal(0, db.Count("Porder"));
+        Assert.Equal(1, db.Count("PorderCount"));
+        Assert.Equal(41, db.Scalar("select maxordno from control"));
+    }
 }
