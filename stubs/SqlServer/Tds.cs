@@ -22,7 +22,6 @@ sealed class Column
     public byte Type;
     public int MaxLength;
     public byte Precision, Scale;
-    public bool Identity;
     public bool IsPlp => (Type is NVarChar or BigVarBinary or BigVarChar) && MaxLength == 0xFFFF;
 }
 
@@ -104,7 +103,7 @@ sealed class TdsWriter
         foreach (var c in columns)
         {
             Int32(0);
-            UInt16(0x01 | 0x08 | (c.Identity ? 0x10 : 0)); // nullable, updateable
+            UInt16(0x01 | 0x08); // nullable, updateable
             Byte(c.Type);
             switch (c.Type)
             {
@@ -252,8 +251,8 @@ sealed class TdsReader
         for (int i = 0; i < count; i++)
         {
             Int32();
-            var flags = UInt16();
-            var c = new Column { Type = Byte(), Identity = (flags & 0x10) != 0 };
+            UInt16(); // flags
+            var c = new Column { Type = Byte() };
             switch (c.Type)
             {
                 case Column.IntN: case Column.BitN: case Column.FltN: case Column.DateTimeN: case Column.Guid: case Column.MoneyN:

@@ -154,12 +154,11 @@ public sealed class ServiceRun : IDisposable
     /// <summary>Waits until a log file holds the text.</summary>
     public void WaitFor(string file, string text, int seconds = 60) => Until(() => Text(file).Contains(text), text + " in " + file, seconds);
 
-    /// <summary>Waits for a cycle of the three loops to end.</summary>
-    public void WaitForCycle()
+    /// <summary>Runs the service in a new folder until a log file holds the text, then stops it.</summary>
+    public static void Once(string database, string file, string text)
     {
-        WaitFor("WhatsAppInv.txt", "Invoice Sync End");
-        WaitFor("WhatsAppOrder.txt", "Order Down End");
-        WaitFor("WhatsAppMaster.txt", "Master Sync End");
+        using var service = new ServiceRun(database).Start();
+        service.WaitFor(file, text);
     }
 
     public static void Until(Func<bool> condition, string what, int seconds = 60)

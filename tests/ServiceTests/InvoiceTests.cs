@@ -65,7 +65,7 @@ INSERT INTO sp1gstsumm (vno, vdt, Vtype, GstS0, GstS5, GstS12, GstS18, GstS28, S
     {
         var db = WithInvoices(); // invoice 2 has no GST summary
         Platform.Reset();
-        using (var service = new ServiceRun(db.Name).Start()) service.WaitFor("WhatsAppInv.txt", "Invoice Sync End");
+        ServiceRun.Once(db.Name, "WhatsAppInv.txt", "Invoice Sync End");
         Assert.Equal(new[] { "1" }, Platform.Read("invoices.json")!.AsObject().Select(p => p.Key));
         Assert.Equal("#WHAP", SyncMisc(db, 1));
         Assert.Equal("", SyncMisc(db, 2));
@@ -86,7 +86,7 @@ INSERT INTO sp1gstsumm (vno, vdt, Vtype, GstS0, GstS5, GstS12, GstS18, GstS28, S
         Assert.Equal("", SyncMisc(db, 2));
 
         db.Exec("UPDATE TPSettings SET AuthToken = 'invoice-key' WHERE TPName = 'WHATSAPP'");
-        using (var service = new ServiceRun(db.Name).Start()) service.WaitFor("WhatsAppInv.txt", "Invoice Sync End");
+        ServiceRun.Once(db.Name, "WhatsAppInv.txt", "Invoice Sync End");
         Assert.Equal(2, Platform.Read("invoices.json")!.AsObject().Count);
         Assert.Equal("#WHAP", SyncMisc(db, 2));
     }

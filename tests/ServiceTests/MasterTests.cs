@@ -150,7 +150,7 @@ public class MasterRuleTests
         var db = MasterRun.Seeded("platform-key");
         db.Exec("UPDATE Infodesk SET ScmFromItMst = 'Y' UPDATE item SET Sscm1 = 5, Sscm2 = 1 WHERE code = 102");
         Platform.Reset();
-        using (var service = new ServiceRun(db.Name).Start()) service.WaitFor("WhatsAppMaster.txt", "Master Sync End");
+        ServiceRun.Once(db.Name, "WhatsAppMaster.txt", "Master Sync End");
         Assert.Equal("5+1", Platform.Read("schemes.json")!["102"]!["scheme_quantityschemes"]!.ToString());
         Assert.Equal(0, db.Scalar("select SyncSScm1 from itemextra where itemc = 101"));
     }
@@ -161,7 +161,7 @@ public class MasterRuleTests
         var db = MasterRun.Seeded("platform-key");
         db.Exec("DELETE FROM ModuleName WHERE mCaption = 'INVTK'");
         Platform.Reset();
-        using (var service = new ServiceRun(db.Name).Start()) service.WaitFor("WhatsAppMaster.txt", "Master Sync End");
+        ServiceRun.Once(db.Name, "WhatsAppMaster.txt", "Master Sync End");
         Assert.NotNull(Platform.Read("buyers.json"));
         Assert.Null(Platform.Read("deliveries.json"));
         Assert.Equal(DBNull.Value, db.Scalar("select synctag from BillTrackDet where Vno = 1"));
@@ -173,10 +173,10 @@ public class MasterRuleTests
     {
         var db = MasterRun.Seeded("platform-key");
         Platform.Reset();
-        using (var service = new ServiceRun(db.Name).Start()) service.WaitFor("WhatsAppMaster.txt", "Master Sync End");
+        ServiceRun.Once(db.Name, "WhatsAppMaster.txt", "Master Sync End");
         db.Exec("UPDATE item SET clqty = 39 WHERE code = 101");
         Platform.Reset();
-        using (var service = new ServiceRun(db.Name).Start()) service.WaitFor("WhatsAppMaster.txt", "Master Sync End");
+        ServiceRun.Once(db.Name, "WhatsAppMaster.txt", "Master Sync End");
         Assert.Equal(new[] { "101" }, Platform.Read("products.json")!.AsObject().Select(p => p.Key));
         Assert.Equal(39.00m, db.Scalar("select QtyWHAPP from ItemAPISync where itemc = 101"));
         Assert.Null(Platform.Read("buyers.json"));

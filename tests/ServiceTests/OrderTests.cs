@@ -35,8 +35,7 @@ public class OrderTests
     static void Download(TestDatabase db, params JsonObject[] orders)
     {
         Platform.Reset(new JsonArray(orders.Select(o => o.DeepClone()).ToArray()).ToJsonString());
-        using var service = new ServiceRun(db.Name).Start();
-        service.WaitFor("WhatsAppOrder.txt", "Order Down End");
+        ServiceRun.Once(db.Name, "WhatsAppOrder.txt", "Order Down End");
     }
 
     [Fact]
