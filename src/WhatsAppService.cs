@@ -31,8 +31,8 @@ namespace DalvaTix
         private Task task2;
         private Task task3;
 
-        private const int LOGON32_PROVIDER_DEFAULT = 0;
-        private const int LOGON32_LOGON_INTERACTIVE = 2;
+        private const int LOGON32_PROVIDER_WINNT50 = 3;
+        private const int LOGON32_LOGON_NEW_CREDENTIALS = 9;
 
         [DllImport("advapi32.dll", EntryPoint = "LogonUser", SetLastError = true, CharSet = CharSet.Auto)]
         public static extern bool LogonUser(string lpszUsername, string lpszDomain, string lpszPassword, int dwLogonType, int dwLogonProvider, ref IntPtr phToken);
@@ -183,9 +183,8 @@ namespace DalvaTix
                     return;
                 }
                 // Processor names containing Xeon or Opteron run the three loops as tasks. Any
-                // other processor uses the thread-per-job loop in doWork. The choice is made for
-                // each processor object returned, so a machine reporting several processors starts
-                // one set of workers per processor.
+                // other processor uses the thread-per-job loop in doWork. The first named
+                // processor decides, so one set of workers starts however many are reported.
                 ManagementObjectSearcher mos = new ManagementObjectSearcher("select * from Win32_Processor");
                 foreach (ManagementObject mo in mos.Get())
                 {
@@ -203,6 +202,7 @@ namespace DalvaTix
                             this.mainThread = new System.Threading.Thread(new ThreadStart(this.doWork));
                             this.mainThread.Start();
                         }
+                        break;
                     }
                 }
             }
@@ -504,8 +504,9 @@ namespace DalvaTix
                                 try
                                 {
                                     // The file share is reached under the stored network account.
-                                    // The IP address is passed as the logon domain.
-                                    bool loggedIn = LogonUser(UserName, IpAddress, Password, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, ref tokenHandle);
+                                    // The IP address is passed as the logon domain; the new
+                                    // credentials are used only for the remote share.
+                                    bool loggedIn = LogonUser(UserName, IpAddress, Password, LOGON32_LOGON_NEW_CREDENTIALS, LOGON32_PROVIDER_WINNT50, ref tokenHandle);
 
                                     if (!loggedIn)
                                     {
@@ -537,7 +538,8 @@ namespace DalvaTix
                                 }
                                 catch (Exception ex)
                                 {
-                                    System.Console.WriteLine("Error: " + ex.Message);
+                                    Invlib.WriteErroLog("PDF File not read... " + ex.Message, ldr["Files"].ToString().Trim().Replace(".PDF", " ") + "_Skip.txt");
+                                    continue;
                                 }
                                 finally
                                 {
@@ -1783,9 +1785,7 @@ namespace DalvaTix
                 sqf.DropTable(tempTable);
                 if (lObj.gInvoiceTracking == true)
                 {
-                    // gRegcode is put into the SQL as it stands, without quotes, so the firm code
-                    // column takes whatever type that literal parses to.
-                    string sqlCreateTemp = "select d.TagNo as delivery_number," + lObj.gRegcode + " as delivery_firmcode, a.altercode as delivery_buyercode,a.name as delivery_buyername, "
+                    string sqlCreateTemp = "select d.TagNo as delivery_number,'" + lObj.gRegcode + "' as delivery_firmcode, a.altercode as delivery_buyercode,a.name as delivery_buyername, "
                                          + " a.mobile as delivery_contactnumber, d.vno as delivery_invoicebarcode, 'Out for Delivery' as delivery_status, a.sman as delivery_salesmancode "
                                          + ",d.tagdt as delivery_dispatchdate,m.name as delivery_ridername, "
                                          + " m.code as delivery_ridercode, d.DeliveryRemarks as delivery_note  into " + tempTable
@@ -2036,8 +2036,9 @@ namespace DalvaTix
                 // failure, including one thrown by BeginTransaction's successors.
                 trans.Commit();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                lib.WriteErroLog(ex);
                 if (trans != null)
                 {
                     trans.Rollback();

@@ -40,6 +40,7 @@ INSERT INTO DispatchStmt (TagNo, tagdt, vno, vdt, Vtype, acno, SMan, DeliveryRem
   VALUES (300, '10-Dec-2026', 1, '10-Dec-2026', 'SB', 1, 7, 'Leave at gate', 'Y', NULL)
 INSERT INTO DispatchStmt (TagNo, tagdt, vno, vdt, Vtype, acno, SMan, DeliveryRemarks, Finalised, syncMark)
   VALUES (301, '10-Dec-2026', 2, '10-Dec-2026', 'SB', 1, 7, '', 'N', NULL)
+UPDATE control SET RegCode = '0101'
 UPDATE TPSettings SET AuthToken = '" + platformKey + "' WHERE TPName = 'FILLRACKSWHATSAPP'");
         return db;
     }
@@ -66,7 +67,7 @@ public class MasterTests : IClassFixture<MasterRun>
         Assert.Equal("Retail", buyer["buyer_type"]!.ToString());
         Assert.Equal("Ravi", buyer["buyer_salesmanname"]!.ToString());
         Assert.Equal("9811111111,9822222222", buyer["buyer_mobile_alternate"]!.ToString());
-        Assert.Equal("1001", buyer["buyer_firmcode"]!.ToString());
+        Assert.Equal("0101", buyer["buyer_firmcode"]!.ToString());
         Assert.False(buyer.AsObject().ContainsKey("syncCode"));
         Assert.Equal("#WHAPP", run.Db.Scalar("select SyncMark from acm where code = 1"));
         Assert.Equal("#WHAPP", run.Db.Scalar("select SyncMark from acm where code = 2"));
@@ -117,6 +118,7 @@ public class MasterTests : IClassFixture<MasterRun>
         Assert.Equal(new[] { "300" }, deliveries.Select(d => d.Key));
         Assert.Equal("B001", deliveries["300"]!["delivery_buyercode"]!.ToString());
         Assert.Equal("Dinesh", deliveries["300"]!["delivery_ridername"]!.ToString());
+        Assert.Equal("0101", deliveries["300"]!["delivery_firmcode"]!.ToString());
         Assert.Equal("#", run.Db.Scalar("select syncMark from DispatchStmt where TagNo = 300"));
         Assert.Equal(DBNull.Value, run.Db.Scalar("select syncMark from DispatchStmt where TagNo = 301"));
     }
