@@ -54,8 +54,9 @@ namespace DalvaTix
                 WriteErroLog("Database Server Details not specified.", "");
             }
 
-            String[] SyncDetail = File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "\\SyncDetail.txt");
-            if (SyncDetail.Count() > 0)
+            String lSyncFile = AppDomain.CurrentDomain.BaseDirectory + "\\SyncDetail.txt";
+            String[] SyncDetail = File.Exists(lSyncFile) ? File.ReadAllLines(lSyncFile) : new String[0];
+            if (SyncDetail.Count() > 2)
             {
                 lObj.gIpAddress = SyncDetail[0].ToString();
                 lObj.gUserName = SyncDetail[1].ToString();
@@ -197,6 +198,8 @@ namespace DalvaTix
                 {
                     StrCode = "StatusCode :" + StrCode + " \n\t ";
                 }
+                else
+                    StrCode = "";
                 if (lResponse != "")
                 {
                     lResponse = "Response:" + lResponse + "\n\t";
@@ -241,7 +244,9 @@ namespace DalvaTix
                 memoryStream.Position = 0;
                 using (var gZipStream = new DeflateStream(memoryStream, CompressionMode.Decompress))
                 {
-                    gZipStream.Read(buffer, 0, buffer.Length);
+                    int bytesRead, total = 0;
+                    while (total < buffer.Length && (bytesRead = gZipStream.Read(buffer, total, buffer.Length - total)) > 0)
+                        total += bytesRead;
                 }
 
                 return Encoding.UTF8.GetString(buffer);
@@ -561,7 +566,7 @@ namespace DalvaTix
             try
             {
                 byte[] boundaryBytes = Encoding.ASCII.GetBytes("--" + boundary + "\r\n");
-                byte[] itembytes = Encoding.ASCII.GetBytes("Content-Disposition: form-data; name=\"file\"; filename=\"" + filename + "\"\r\n" + "Content-Type: text/csv" + "\r\n" + "\r\n");
+                byte[] itembytes = Encoding.ASCII.GetBytes("Content-Disposition: form-data; name=\"file\"; filename=\"" + filename + "\"\r\n" + "Content-Type: application/pdf" + "\r\n" + "\r\n");
 
                 byte[] byteArray = nfileBytes;
                 byte[] Lineendbytes = Encoding.ASCII.GetBytes("\r\n");
@@ -572,6 +577,7 @@ namespace DalvaTix
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
@@ -586,6 +592,7 @@ namespace DalvaTix
             }
             catch (Exception ex)
             {
+                throw;
 
             }
 
@@ -660,7 +667,7 @@ namespace DalvaTix
                     retValue = false;
                     break;
             }
-            if (lObj.mStatusCode > 400)
+            if (lObj.mStatusCode > 400 && lObj.mStatusCode != 402)
             {
                 retValue = true;
             }
@@ -744,8 +751,7 @@ namespace DalvaTix
             else
                 thisNode = conList[0];
 
-            string oldConnString = thisNode.Attributes["connectionString"].Value;
-            SqlConnectionStringBuilder sb = new SqlConnectionStringBuilder(oldConnString);
+            SqlConnectionStringBuilder sb = new SqlConnectionStringBuilder(con);
             sb.InitialCatalog = lObj.gDBaseName;
             thisNode.Attributes["connectionString"].Value = sb.ConnectionString;
 

@@ -10,13 +10,13 @@ namespace DalvaTix
    public static class stringTxt
     {
        /// <summary>
-       /// Rewrites every cell of every column with its string form; a DBNull value becomes ""
-       /// because DBNull.ToString() returns an empty string. Changes the table in place and returns
-       /// the same instance.
+       /// Rewrites every cell of every string column with its string form; a DBNull value becomes
+       /// "" because DBNull.ToString() returns an empty string. Other columns keep their values.
+       /// Changes the table in place and returns the same instance.
        /// </summary>
        public static DataTable ConvertNullToString(this DataTable dt)
 		{
-		    var stringColumns = dt.Columns.Cast<DataColumn>().Select(x => x.ColumnName).ToList();
+		    var stringColumns = dt.Columns.Cast<DataColumn>().Where(x => x.DataType == typeof(string)).Select(x => x.ColumnName).ToList();
 		    foreach (DataRow row in dt.Rows)
 		    {
 		        foreach (var col in stringColumns)
@@ -66,7 +66,7 @@ namespace DalvaTix
        /// <summary>
        /// Returns the text strictly between the first strStart and the next strEnd after it, with
        /// both markers excluded. Example: "x[ab]y".Mid("[", "]") gives "ab". If either marker is
-       /// absent, the result is "".
+       /// absent, or no end marker follows the start, the result is "".
        /// </summary>
        public static string Mid(this string strSource, string strStart, string strEnd)
        {
@@ -75,15 +75,15 @@ namespace DalvaTix
                var startIndex = strSource.IndexOf(strStart, 0) + strStart.Length;
                var endIndex = strSource.IndexOf(strEnd, startIndex);
 
-               return strSource.Substring(startIndex, endIndex - startIndex);
+               return endIndex < 0 ? "" : strSource.Substring(startIndex, endIndex - startIndex);
            }
 
            return "";
        }
        /// <summary>
-       /// Unlike Mid, the start marker is kept in the result. If only one marker is present, the
-       /// result runs from that marker to the end of the string. Example: "x[ab]y".Between("[",
-       /// "]") gives "[ab".
+       /// Unlike Mid, the start marker is kept in the result. If only one marker is present, or
+       /// no end marker follows the start, the result runs from that marker to the end of the
+       /// string. Example: "x[ab]y".Between("[", "]") gives "[ab".
        /// </summary>
        public static string Between(this string strSource, string strStart, string strEnd)
        {
@@ -94,7 +94,7 @@ namespace DalvaTix
                var startIndex = strSource.IndexOf(strStart);
                var endIndex = strSource.IndexOf(strEnd, startIndex);
 
-               return strSource.Substring(startIndex, endIndex - startIndex);
+               return endIndex < 0 ? strSource.Substring(startIndex) : strSource.Substring(startIndex, endIndex - startIndex);
            }
            else if (strSource.Contains(strStart))
            {
