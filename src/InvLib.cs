@@ -43,8 +43,9 @@ namespace DalvaTix
             {
                 WriteErroLog("Database Server Details not specified.", "");
             }
-            string[] sLines = File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "\\SyncDetail.txt");
-            if (sLines.Count() > 0) { lObj.gIpAddress = sLines[0].ToString(); lObj.gUserName = sLines[1].ToString(); lObj.gPassword = sLines[2].ToString(); lObj.gNetwork = true; } else { lObj.gNetwork = false; }
+            string sSyncFile = AppDomain.CurrentDomain.BaseDirectory + "\\SyncDetail.txt";
+            string[] sLines = File.Exists(sSyncFile) ? File.ReadAllLines(sSyncFile) : new string[0];
+            if (sLines.Count() > 2) { lObj.gIpAddress = sLines[0].ToString(); lObj.gUserName = sLines[1].ToString(); lObj.gPassword = sLines[2].ToString(); lObj.gNetwork = true; } else { lObj.gNetwork = false; }
             lObj.gInterval = 60; //in seconds.
         }
         public string GetSqlConnectionString()
@@ -163,6 +164,8 @@ namespace DalvaTix
                 {
                     status_code = "StatusCode :" + status_code + " \n\t ";
                 }
+                else
+                    status_code = "";
 
                 if (lResponse != "")
                 {
@@ -211,7 +214,9 @@ namespace DalvaTix
                 memoryStream.Position = 0;
                 using (var gZipStream = new DeflateStream(memoryStream, CompressionMode.Decompress))
                 {
-                    gZipStream.Read(buffer, 0, buffer.Length);
+                    int count, total = 0;
+                    while (total < buffer.Length && (count = gZipStream.Read(buffer, total, buffer.Length - total)) > 0)
+                        total += count;
                 }
 
                 return Encoding.UTF8.GetString(buffer);
@@ -289,6 +294,8 @@ namespace DalvaTix
             catch (WebException ex)
             {
                 HttpWebResponse resp = ex.Response as HttpWebResponse;
+                if (resp == null)
+                    return mStrResponse + " " + "Message :" + ex.Message;
                 StreamReader reader = new StreamReader(ex.Response.GetResponseStream());
                 mStrResponse = reader.ReadToEnd();
                 StatusCodeInv = Convert.ToInt32(resp.StatusCode);
@@ -297,9 +304,10 @@ namespace DalvaTix
             }
             catch (Exception ex)
             {
-                WebException webex = (WebException)ex;
-                HttpWebResponse httpResponse = (HttpWebResponse)webex.Response;
-                StatusCodeInv = Convert.ToInt32(httpResponse.StatusCode);
+                WebException webex = ex as WebException;
+                HttpWebResponse httpResponse = webex == null ? null : webex.Response as HttpWebResponse;
+                if (httpResponse != null)
+                    StatusCodeInv = Convert.ToInt32(httpResponse.StatusCode);
                 return mStrResponse + " " + "Message :" + ex.Message;
             }
         }
@@ -343,6 +351,8 @@ namespace DalvaTix
             catch (WebException ex)
             {
                 HttpWebResponse resp = ex.Response as HttpWebResponse;
+                if (resp == null)
+                    return lObj.mStrResponseInv + " " + "Message :" + ex.Message;
                 StreamReader reader = new StreamReader(ex.Response.GetResponseStream());
                 lObj.mStrResponseInv = reader.ReadToEnd();
                 lObj.mStatusCodeInv = Convert.ToInt32(resp.StatusCode);
@@ -356,13 +366,15 @@ namespace DalvaTix
             }
             catch (Exception ex)
             {
-                WebException webex = (WebException)ex;
-                HttpWebResponse httpResponse = (HttpWebResponse)webex.Response;
-                lObj.mStatusCodeInv = Convert.ToInt32(httpResponse.StatusCode);
-
-                if (lObj.mStatusCodeInv != 200 && lObj.mStrResponseInv == "")
+                WebException webex = ex as WebException;
+                HttpWebResponse httpResponse = webex == null ? null : webex.Response as HttpWebResponse;
+                if (httpResponse != null)
                 {
-                    lObj.mStrResponseInv = httpResponse.StatusCode.ToString();
+                    lObj.mStatusCodeInv = Convert.ToInt32(httpResponse.StatusCode);
+                    if (lObj.mStatusCodeInv != 200 && lObj.mStrResponseInv == "")
+                    {
+                        lObj.mStrResponseInv = httpResponse.StatusCode.ToString();
+                    }
                 }
                 return lObj.mStrResponseInv + " " + "Message :" + ex.Message;
             }
@@ -492,6 +504,8 @@ namespace DalvaTix
             catch (WebException ex)
             {
                 HttpWebResponse resp = ex.Response as HttpWebResponse;
+                if (resp == null)
+                    return lObj.mStrResponseInv + " " + "Message :" + ex.Message;
                 StreamReader reader = new StreamReader(ex.Response.GetResponseStream());
                 lObj.mStrResponseInv = reader.ReadToEnd();
                 lObj.mStatusCodeInv = Convert.ToInt32(resp.StatusCode);
@@ -505,15 +519,17 @@ namespace DalvaTix
             }
             catch (Exception ex)
             {
-                WebException webex = (WebException)ex;
-                HttpWebResponse httpResponse = (HttpWebResponse)webex.Response;
-                lObj.mStatusCodeInv = Convert.ToInt32(httpResponse.StatusCode);
-
-                if (lObj.mStatusCodeInv != 200 && lObj.mStrResponseInv == "")
+                WebException webex = ex as WebException;
+                HttpWebResponse httpResponse = webex == null ? null : webex.Response as HttpWebResponse;
+                if (httpResponse != null)
                 {
-                    lObj.mStrResponseInv = httpResponse.StatusCode.ToString();
+                    lObj.mStatusCodeInv = Convert.ToInt32(httpResponse.StatusCode);
+                    if (lObj.mStatusCodeInv != 200 && lObj.mStrResponseInv == "")
+                    {
+                        lObj.mStrResponseInv = httpResponse.StatusCode.ToString();
+                    }
+                    httpResponse.Close();
                 }
-                httpResponse.Close();
                 return lObj.mStrResponseInv + " " + "Message :" + ex.Message;
             }
         }
@@ -527,7 +543,7 @@ namespace DalvaTix
 
                 // Write the part header  
                 var pheader = "Content-Disposition: form-data; name=\"file\"; filename=\"" + filename + "\"\r\n" +
-                              "Content-Type: text/csv\r\n\r\n";
+                              "Content-Type: application/pdf\r\n\r\n";
 
                 buffer = Encoding.ASCII.GetBytes(pheader);
                 stream.Write(buffer, 0, buffer.Length);
@@ -542,6 +558,7 @@ namespace DalvaTix
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
@@ -560,6 +577,7 @@ namespace DalvaTix
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
@@ -587,6 +605,8 @@ namespace DalvaTix
             catch (WebException ex)
             {
                 HttpWebResponse resp = ex.Response as HttpWebResponse;
+                if (resp == null)
+                    return lObj.mStrResponseInv + " " + "Message :" + ex.Message;
                 StreamReader reader = new StreamReader(ex.Response.GetResponseStream());
                 lObj.mStrResponseInv = reader.ReadToEnd();
                 lObj.mStatusCodeInv = (int)resp.StatusCode;
@@ -633,7 +653,7 @@ namespace DalvaTix
                 case 402:
                     break;
             }
-            if (lObj.mStatusCodeInv > 400)
+            if (lObj.mStatusCodeInv > 400 && lObj.mStatusCodeInv != 402)
             {
                 mErr = true;
             }
@@ -737,9 +757,8 @@ namespace DalvaTix
                 connectionStringNode = connectionStringNodes[0];
             }
 
-            // Parse the original connection string
-            var originalConString = connectionStringNode.Attributes["connectionString"].Value;
-            var conString = new System.Data.SqlClient.SqlConnectionStringBuilder(originalConString);
+            // Parse the given connection string
+            var conString = new System.Data.SqlClient.SqlConnectionStringBuilder(con);
 
             // Update out configuration database name
             conString.InitialCatalog = lObj.gDBaseName;

@@ -71,6 +71,21 @@ INSERT INTO sp1gstsumm (vno, vdt, Vtype, GstS0, GstS5, GstS12, GstS18, GstS28, S
         Assert.Equal("", SyncMisc(db, 2));
     }
 
+    [Theory]
+    [InlineData("http://127.0.0.1:1")] // nothing answers
+    [InlineData("no-such-address")]     // not a URL
+    public void AnEndpointThatGivesNoAnswerIsLoggedForEachInvoice(string endpoint)
+    {
+        var db = WithInvoices();
+        db.Exec(SecondSummary + " UPDATE TPSettings SET Token = '" + endpoint + "' WHERE TPName = 'WHATSAPP'");
+        using var service = new ServiceRun(db.Name).Start();
+        service.WaitFor("WhatsAppInv.txt", "Invoice Sync End");
+        Assert.Contains("Message :", service.Text("InvoicesResponseError.txt"));
+        Assert.Equal("", service.Text("InvoicesError.txt"));
+        Assert.Equal("", SyncMisc(db, 1));
+        Assert.Equal("", SyncMisc(db, 2));
+    }
+
     [Fact]
     public void WithAWrongKeyTheInvoiceStaysUnmarkedAndGoesAgainNextTime()
     {
