@@ -37,8 +37,7 @@ namespace DalvaTix
         /// <summary>
         /// Loads the connection and sync settings from text files next to the service binary.
         /// Missing ServerName.txt or ServerDetail.txt only logs a message and leaves the earlier
-        /// lObj values in place. SyncDetail.txt must exist, or File.ReadAllLines throws out of this
-        /// method.
+        /// lObj values in place. A missing SyncDetail.txt turns gNetwork off.
         /// </summary>
         public void CheckServerName()
         {
@@ -78,10 +77,11 @@ namespace DalvaTix
             {
                 WriteErroLog("Database Server Details not specified.", "");
             }
-            lReadEndLines = System.IO.File.ReadAllLines(AppDomain.CurrentDomain.BaseDirectory + "\\SyncDetail.txt");
-            // A non-empty sync file is read as exactly three lines: address, user name and
-            // password. Any non-empty content turns gNetwork on.
-            if (lReadEndLines.Count() > 0)
+            String lFileSyncDetail = AppDomain.CurrentDomain.BaseDirectory + "\\SyncDetail.txt";
+            lReadEndLines = File.Exists(lFileSyncDetail) ? System.IO.File.ReadAllLines(lFileSyncDetail) : new String[0];
+            // The sync file is read as three lines: address, user name and password. Only a file
+            // that holds all three turns gNetwork on.
+            if (lReadEndLines.Count() > 2)
             {
                 lObj.gIpAddress = lReadEndLines[0].ToString();
                 lObj.gUserName = lReadEndLines[1].ToString();
@@ -254,6 +254,8 @@ namespace DalvaTix
                 {
                     lStatus = "StatusCode :" + lStatus + " \n\t ";
                 }
+                else
+                    lStatus = "";
                 if (lResponse != "")
                 {
                     lResponse = "Response:" + lResponse + "\n\t";
@@ -312,7 +314,9 @@ namespace DalvaTix
                 ms.Position = 0;
                 using (var zip = new System.IO.Compression.DeflateStream(ms, CompressionMode.Decompress))
                 {
-                    zip.Read(buffer, 0, buffer.Length);
+                    Int32 read, total = 0;
+                    while (total < buffer.Length && (read = zip.Read(buffer, total, buffer.Length - total)) > 0)
+                        total += read;
                 }
 
                 return Encoding.UTF8.GetString(buffer);
@@ -421,6 +425,8 @@ namespace DalvaTix
             catch (WebException ex)
             {
                 HttpWebResponse errorResponse = ex.Response as HttpWebResponse;
+                if (errorResponse == null)
+                    return Response + " Message :" + ex.Message;
                 StreamReader reader = new StreamReader(ex.Response.GetResponseStream());
                 Response = reader.ReadToEnd();
                 lstatusCode = Convert.ToInt32(errorResponse.StatusCode);
@@ -431,10 +437,11 @@ namespace DalvaTix
             catch (Exception ex)
             {
 
-                WebException webexception = (WebException)ex;
-                HttpWebResponse errorResponse = (HttpWebResponse)webexception.Response;
+                WebException webexception = ex as WebException;
+                HttpWebResponse errorResponse = webexception == null ? null : webexception.Response as HttpWebResponse;
 
-                lstatusCode = Convert.ToInt32(errorResponse.StatusCode);
+                if (errorResponse != null)
+                    lstatusCode = Convert.ToInt32(errorResponse.StatusCode);
                 return Response + " Message :" + ex.Message;
             }
         }
@@ -495,6 +502,8 @@ namespace DalvaTix
             catch (WebException ex)
             {
                 HttpWebResponse errorResponse = ex.Response as HttpWebResponse;
+                if (errorResponse == null)
+                    return lObj.mStrResponseOrd + " Message :" + ex.Message;
                 StreamReader reader = new StreamReader(ex.Response.GetResponseStream());
                 lObj.mStrResponseOrd = reader.ReadToEnd();
                 lObj.mStatusCodeOrd = Convert.ToInt32(errorResponse.StatusCode);
@@ -508,13 +517,16 @@ namespace DalvaTix
             catch (Exception ex)
             {
 
-                WebException webexception = (WebException)ex;
-                HttpWebResponse errorResponse = (HttpWebResponse)webexception.Response;
+                WebException webexception = ex as WebException;
+                HttpWebResponse errorResponse = webexception == null ? null : webexception.Response as HttpWebResponse;
 
-                lObj.mStatusCodeOrd = Convert.ToInt32(errorResponse.StatusCode);
-                if (lObj.mStatusCodeOrd != 200 && lObj.mStrResponseOrd == "")
+                if (errorResponse != null)
                 {
-                    lObj.mStrResponseOrd = errorResponse.StatusCode.ToString();
+                    lObj.mStatusCodeOrd = Convert.ToInt32(errorResponse.StatusCode);
+                    if (lObj.mStatusCodeOrd != 200 && lObj.mStrResponseOrd == "")
+                    {
+                        lObj.mStrResponseOrd = errorResponse.StatusCode.ToString();
+                    }
                 }
                 return lObj.mStrResponseOrd + " Message :" + ex.Message;
             }
@@ -665,6 +677,8 @@ namespace DalvaTix
             catch (WebException ex)
             {
                 HttpWebResponse errorResponse = ex.Response as HttpWebResponse;
+                if (errorResponse == null)
+                    return lObj.mStrResponseInv + " Message :" + ex.Message;
                 StreamReader reader = new StreamReader(ex.Response.GetResponseStream());
                 lObj.mStrResponseInv = reader.ReadToEnd();
                 lObj.mStatusCodeInv = Convert.ToInt32(errorResponse.StatusCode);
@@ -678,22 +692,25 @@ namespace DalvaTix
             catch (Exception ex)
             {
 
-                WebException webexception = (WebException)ex;
-                HttpWebResponse errorResponse = (HttpWebResponse)webexception.Response;
+                WebException webexception = ex as WebException;
+                HttpWebResponse errorResponse = webexception == null ? null : webexception.Response as HttpWebResponse;
 
-                lObj.mStatusCodeInv = Convert.ToInt32(errorResponse.StatusCode);
-                if (lObj.mStatusCodeInv != 200 && lObj.mStrResponseInv == "")
+                if (errorResponse != null)
                 {
-                    lObj.mStrResponseInv = errorResponse.StatusCode.ToString();
+                    lObj.mStatusCodeInv = Convert.ToInt32(errorResponse.StatusCode);
+                    if (lObj.mStatusCodeInv != 200 && lObj.mStrResponseInv == "")
+                    {
+                        lObj.mStrResponseInv = errorResponse.StatusCode.ToString();
+                    }
+                    errorResponse.Close();
                 }
-                errorResponse.Close();
                 return lObj.mStrResponseInv + " Message :" + ex.Message;
             }
         }
 
         /// <summary>
         /// Writes one multipart file part: boundary, headers, raw bytes, CRLF. Write errors are
-        /// swallowed, so a broken part only shows up in the server reply.
+        /// passed on to the caller.
         /// </summary>
         private static void WriteFilePart(Stream stream, String boundary, byte[] nfileBytes, String filename)
         {
@@ -701,8 +718,8 @@ namespace DalvaTix
             {
                 byte[] boundarybytes = Encoding.ASCII.GetBytes("--" + boundary + "\r\n");
                 // The filename goes into the header as ASCII, so characters outside ASCII are
-                // replaced. The part is declared as text/csv whatever the bytes are.
-                byte[] data = Encoding.ASCII.GetBytes("Content-Disposition: form-data; name=\"file\"; filename=\"" + filename + "\"" + "\r\nContent-Type: text/csv" + "\r\n\r\n");
+                // replaced. The part is declared as a PDF document.
+                byte[] data = Encoding.ASCII.GetBytes("Content-Disposition: form-data; name=\"file\"; filename=\"" + filename + "\"" + "\r\nContent-Type: application/pdf" + "\r\n\r\n");
                 byte[] fileBytes = nfileBytes;
                 byte[] crlf = Encoding.ASCII.GetBytes("\r\n");
                 stream.Write(boundarybytes, 0, boundarybytes.Length);
@@ -712,6 +729,7 @@ namespace DalvaTix
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -730,6 +748,7 @@ namespace DalvaTix
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -759,6 +778,8 @@ namespace DalvaTix
             catch (WebException ex)
             {
                 HttpWebResponse errorResponse = ex.Response as HttpWebResponse;
+                if (errorResponse == null)
+                    return lObj.mStrResponseOrd + " Message :" + ex.Message;
                 StreamReader reader = new StreamReader(ex.Response.GetResponseStream());
                 lObj.mStrResponseOrd = reader.ReadToEnd();
                 lObj.mStatusCodeOrd = (Int32)errorResponse.StatusCode;
@@ -817,7 +838,7 @@ namespace DalvaTix
 
                     break;
             }
-            if (lObj.mStatusCodeOrd > 400)
+            if (lObj.mStatusCodeOrd > 400 && lObj.mStatusCodeOrd != 402)
             {
                 Ret = true;
             }
@@ -922,8 +943,7 @@ namespace DalvaTix
             }
 
             // set the connection string
-            String constr = node.Attributes["connectionString"].Value;
-            SqlConnectionStringBuilder b = new SqlConnectionStringBuilder(constr);
+            SqlConnectionStringBuilder b = new SqlConnectionStringBuilder(con);
             b.InitialCatalog = lObj.gDBaseName;
             node.Attributes["connectionString"].Value = b.ConnectionString;
 

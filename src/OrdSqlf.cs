@@ -127,7 +127,7 @@ namespace DalvaTix
             {
                 com.CommandTimeout = 200;
                 var a = com.ExecuteScalar();
-                value = (a == null ? "" : DateTime.Parse(a.ToString()).ToString("dd-MMM-yyyy"));
+                value = (a == null || a == DBNull.Value ? "" : DateTime.Parse(a.ToString()).ToString("dd-MMM-yyyy"));
             }
             return value ?? "";
         }
@@ -142,7 +142,8 @@ namespace DalvaTix
             using (SqlCommand com = new SqlCommand(str, lObj.conOrd))
             {
                 com.CommandTimeout = 200;
-                 value = (string)com.ExecuteScalar();
+                 var a = com.ExecuteScalar();
+                 value = a == DBNull.Value ? "" : (string)a;
               
             }
             return value ?? "";

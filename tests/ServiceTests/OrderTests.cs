@@ -73,6 +73,18 @@ public class OrderTests
             .GetStringAsync("http://127.0.0.1:18080/api/v1/erpintegration/purchaseorders").Result;
 
     [Fact]
+    public void APlatformThatGivesNoAnswerIsLoggedAndNothingIsBooked()
+    {
+        var db = WithBuyers();
+        db.Exec("UPDATE TPSettings SET Token = 'http://127.0.0.1:1' WHERE TPName = 'FILLRACKSWHATSAPP'");
+        using var service = new ServiceRun(db.Name).Start();
+        service.WaitFor("WhatsAppOrder.txt", "Order Down End");
+        Assert.Contains("Message :", service.Text("OrdersResponseError.txt"));
+        Assert.Equal("", service.Text("OrdersError.txt"));
+        Assert.Equal(0, db.Count("whatsAppOrderCount"));
+    }
+
+    [Fact]
     public void AnOrderFromAnUnknownBuyerIsDropped()
     {
         var db = WithBuyers();

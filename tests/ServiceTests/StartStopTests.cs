@@ -17,6 +17,23 @@ public class StartStopTests
         Assert.Equal(0, db.Count("whatsAppOrder"));
     }
 
+    [Theory]
+    [InlineData(null)]
+    [InlineData("fileserver")]
+    public void WithoutACompleteSyncDetailFileTheThreeLoopsStillRun(string? syncDetail)
+    {
+        var db = new TestDatabase();
+        Platform.Reset();
+        using var service = new ServiceRun(db.Name);
+        var file = Path.Combine(service.Folder, "SyncDetail.txt");
+        if (syncDetail == null) File.Delete(file); else File.WriteAllText(file, syncDetail);
+        service.Start();
+        service.WaitFor("WhatsAppInv.txt", "Invoice Sync End");
+        service.WaitFor("WhatsAppOrder.txt", "Order Down End");
+        service.WaitFor("WhatsAppMaster.txt", "Master Sync End");
+        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(service.Log(""))!, "*Error*"));
+    }
+
     [Fact]
     public void StoppingTheServiceEndsItsProcess()
     {
