@@ -31,7 +31,7 @@ public class StartStopTests
         service.WaitFor("WhatsAppInv.txt", "Invoice Sync End");
         service.WaitFor("WhatsAppOrder.txt", "Order Down End");
         service.WaitFor("WhatsAppMaster.txt", "Master Sync End");
-        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(service.Log(""))!, "*Error*"));
+        Assert.Empty(Directory.GetFiles(Path.Combine(service.Folder, "ErrLog"), "*Error*"));
     }
 
     [Fact]
