@@ -464,7 +464,7 @@ namespace DalvaTix
         public void SyncWhatsAppInvicePdf()
         {
             string lRefID = "";
-            string lAcname = "";
+            string lStatus = "";
             string lGSTN = "";
             string lTDAmount = "";
             string lQueryNo = "";
@@ -486,7 +486,7 @@ namespace DalvaTix
                     {
                         try
                         {
-                            byte[] imageByte = null;
+                            byte[] pdfBytes = null;
                             lObj.gTemplateid = ldr["TemplateID"].ToString().Trim();
                             lObj.gTemplateName = ldr["TemplateName"].ToString().Trim();
                             lObj.gWhatsAppName = ldr["WhatsAppName"].ToString().Trim();
@@ -525,7 +525,7 @@ namespace DalvaTix
 
                                     if (System.IO.File.Exists(FileName))
                                     {
-                                        imageByte = System.IO.File.ReadAllBytes(FileName);
+                                        pdfBytes = System.IO.File.ReadAllBytes(FileName);
                                     }
                                     else
                                     {
@@ -559,7 +559,7 @@ namespace DalvaTix
                             {
                                 if (System.IO.File.Exists(FileName))
                                 {
-                                    imageByte = System.IO.File.ReadAllBytes(FileName);
+                                    pdfBytes = System.IO.File.ReadAllBytes(FileName);
                                 }
                                 else
                                 {
@@ -588,7 +588,7 @@ namespace DalvaTix
                                 }
                                 lTDAmount = ldr["amt"].ToString().Trim();
 
-                                Invlib.UploadPdfFile(imageByte, lObj.gWhatsAppUrl, lObj.gMobile, lObj.gMessage, ldr["Str1"].ToString().Trim()
+                                Invlib.UploadPdfFile(pdfBytes, lObj.gWhatsAppUrl, lObj.gMobile, lObj.gMessage, ldr["Str1"].ToString().Trim()
                                 , lObj.gTemplateid, lObj.gTemplateName, lObj.gbusinessId, lObj.gWhatsAppToken, ldr["Files"].ToString().Trim());
 
                                 try
@@ -608,7 +608,7 @@ namespace DalvaTix
                                 if (lObj.mStatusCodeInv == 200)
                                 {
                                     lRefID = "";
-                                    lAcname = "";
+                                    lStatus = "";
                                     if (lObj.mStrResponseInv.Trim() != "")
                                     {
                                         // The body is parsed twice: the outer JSON is read first,
@@ -620,10 +620,10 @@ namespace DalvaTix
                                         {
                                             string lstr = lJobj["whatsapp_uniqueid"].ToString();
                                             JObject jsonObj = JObject.Parse(lstr);
-                                            lAcname = jsonObj["status"].ToString();
+                                            lStatus = jsonObj["status"].ToString();
                                             lRefID = jsonObj["whatsapp_uniqueid"].ToString();
                                             
-                                            if (lAcname.Trim() == "success" && (lRefID.Trim() != "" ))
+                                            if (lStatus.Trim() == "success" && (lRefID.Trim() != "" ))
                                             {
                                                 // The row is marked sent by file and GST voucher
                                                 // number, so every WhatsApp row that shares both is
@@ -683,19 +683,16 @@ namespace DalvaTix
         public void DownLoadWhatsAppOrders()
         {
             String lQryTxt = "";
-            String lGZipText = "";
             string lTempTable1 = "zzTmpDownWaAppPOrder";
             string lTempTable1C = "zzTmpDownWaAppPOrderC";
             string lTempTable2 = "zzTmpDownAllOrder";
-            string lMessage = "";
-            string lFilterCondtion = "";
 
             string pReadPOrderUrl = lObj.gFillRacksWhatsAppUrl + "/purchaseorders";
             string pReadPOrderUrlDetail = lObj.gFillRacksWhatsAppUrl + "/purchaseorderdetails";
             string pUpdatePOrderStatus = lObj.gFillRacksWhatsAppUrl + "/purchaseorders/update";
 
-            DataTable cmd_ltemp = new DataTable();
-            DataTable POCMD_ltemp = new DataTable();
+            DataTable ldtOrders = new DataTable();
+            DataTable ldtOrderDetails = new DataTable();
             try
             {
                 lObj.mStrResponseOrd = Ordlib.GetRequest(pReadPOrderUrl);
@@ -704,25 +701,25 @@ namespace DalvaTix
                     Ordlib.CreateErroLog("Orders Response----------" + lObj.mStatusCodeOrd.ToString() + System.Environment.NewLine + lObj.mStrResponseOrd, "OrdersResponseSuccess.txt");
                     if (lObj.mStrResponseOrd.ToString().Trim() != "")
                     {
-                        cmd_ltemp = (DataTable)JsonConvert.DeserializeObject(lObj.mStrResponseOrd.ToString().Trim(), typeof(DataTable));
+                        ldtOrders = (DataTable)JsonConvert.DeserializeObject(lObj.mStrResponseOrd.ToString().Trim(), typeof(DataTable));
                         // An empty list returns before any work table is created. The finally
                         // block still drops the work tables by name.
-                        if (cmd_ltemp.Rows.Count == 0) return;
+                        if (ldtOrders.Rows.Count == 0) return;
                         Ordlib.DropTable(lTempTable1C);
                         Ordlib.DropTable(lTempTable2);
                         // These columns are removed so that the remaining DataTable columns line
                         // up with the work table built below, which the bulk insert maps by its
                         // select. The firm code, buyer name, total and date are therefore not
                         // stored.
-                        cmd_ltemp.Columns.Remove("purchaseorder_firmcode");
-                        cmd_ltemp.Columns.Remove("purchaseorder_buyerbusinessname");
-                        cmd_ltemp.Columns.Remove("purchaseorder_totalamount");
-                        cmd_ltemp.Columns.Remove("purchaseorder_date");
+                        ldtOrders.Columns.Remove("purchaseorder_firmcode");
+                        ldtOrders.Columns.Remove("purchaseorder_buyerbusinessname");
+                        ldtOrders.Columns.Remove("purchaseorder_totalamount");
+                        ldtOrders.Columns.Remove("purchaseorder_date");
                         // select ... into with where 1 > 2 copies only the column layout of
                         // whatsAppOrderCount, creating an empty work table with matching types.
                         Ordsqf.ExecuteQuery("select top 1 [purchaseorder_number] ,[purchaseorder_buyercode] ,[purchaseorder_salesmancode],[purchaseorder_amount] ,[purchaseorder_gstamount] ,[purchaseorder_sellernote]"
                                              + " into " + lTempTable1C + " from whatsAppOrderCount with(nolock) where 1 >2");
-                        Ordsqf.SqlBulkInsert(cmd_ltemp, "dbo." + lTempTable1C, "select top 1 * from " + lTempTable1C);
+                        Ordsqf.SqlBulkInsert(ldtOrders, "dbo." + lTempTable1C, "select top 1 * from " + lTempTable1C);
                         // Orders whose buyer code has no acm altercode are discarded here. Orders
                         // with a null buyer code are kept.
                         Ordsqf.ExecuteQuery("delete zz from " + lTempTable1C + " zz with(nolock) left join acm a with(nolock) on a.Altercode = zz.purchaseorder_buyercode where a.Altercode is null and zz.purchaseorder_buyercode is not null");
@@ -733,14 +730,14 @@ namespace DalvaTix
                         // Orders already stored under the same number and buyer are removed from
                         // the work table, so a header that the platform sends again is not
                         // inserted twice.
-                        lGZipText = @"delete zz from whatsAppOrderCount w inner join " + lTempTable1C + " zz on w.purchaseorder_number=zz.purchaseorder_number and w.purchaseorder_buyercode = zz.purchaseorder_buyercode";
-                        Ordsqf.ExecuteQuery(lGZipText);
-                        cmd_ltemp = Ordsqf.ExecuteDataTable("select * from " + lTempTable1C);
-                        if (cmd_ltemp.Rows.Count > 0)
+                        lQryTxt = @"delete zz from whatsAppOrderCount w inner join " + lTempTable1C + " zz on w.purchaseorder_number=zz.purchaseorder_number and w.purchaseorder_buyercode = zz.purchaseorder_buyercode";
+                        Ordsqf.ExecuteQuery(lQryTxt);
+                        ldtOrders = Ordsqf.ExecuteDataTable("select * from " + lTempTable1C);
+                        if (ldtOrders.Rows.Count > 0)
                         {
-                            lGZipText = @"insert into whatsAppOrderCount ([purchaseorder_number] ,[purchaseorder_buyercode] ,[purchaseorder_salesmancode],[purchaseorder_amount] ,[purchaseorder_gstamount] ,[purchaseorder_date], [purchaseorder_sellernote])"
+                            lQryTxt = @"insert into whatsAppOrderCount ([purchaseorder_number] ,[purchaseorder_buyercode] ,[purchaseorder_salesmancode],[purchaseorder_amount] ,[purchaseorder_gstamount] ,[purchaseorder_date], [purchaseorder_sellernote])"
                                          + "select [purchaseorder_number] ,[purchaseorder_buyercode] ,[purchaseorder_salesmancode],[purchaseorder_amount] ,[purchaseorder_gstamount] ,'" + DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss") + "' as [purchaseorder_date], [purchaseorder_sellernote] from " + lTempTable1C;
-                            Ordsqf.ExecuteQuery(lGZipText);
+                            Ordsqf.ExecuteQuery(lQryTxt);
                         }
 
                         lObj.mStrResponseOrd = Ordlib.GetRequest(pReadPOrderUrlDetail);
@@ -749,50 +746,50 @@ namespace DalvaTix
                             Ordlib.CreateErroLog("Orders Response----------" + lObj.mStatusCodeOrd.ToString() + System.Environment.NewLine + lObj.mStrResponseOrd, "OrdersDetailResponseSuccess.txt");
                             if(lObj.mStrResponseOrd.ToString().Trim() != "")
                             {
-                                POCMD_ltemp = (DataTable)JsonConvert.DeserializeObject(lObj.mStrResponseOrd.ToString().Trim(), typeof(DataTable));
+                                ldtOrderDetails = (DataTable)JsonConvert.DeserializeObject(lObj.mStrResponseOrd.ToString().Trim(), typeof(DataTable));
                                 // This return also skips UpdateOrderInPorder, so headers stored
                                 // above wait for a later cycle that does return details.
-                                if (POCMD_ltemp.Rows.Count == 0) return;
+                                if (ldtOrderDetails.Rows.Count == 0) return;
                                 Ordlib.DropTable(lTempTable1);
-                                POCMD_ltemp.Columns.Remove("purchaseorderdetail_productname");
-                                POCMD_ltemp.Columns.Remove("purchaseorderdetail_gstrate");
-                                POCMD_ltemp.Columns.Remove("purchaseorderdetail_category");
-                                POCMD_ltemp.Columns.Remove("purchaseorderdetail_brand");
-                                POCMD_ltemp.Columns.Remove("purchaseorderdetail_packing");
+                                ldtOrderDetails.Columns.Remove("purchaseorderdetail_productname");
+                                ldtOrderDetails.Columns.Remove("purchaseorderdetail_gstrate");
+                                ldtOrderDetails.Columns.Remove("purchaseorderdetail_category");
+                                ldtOrderDetails.Columns.Remove("purchaseorderdetail_brand");
+                                ldtOrderDetails.Columns.Remove("purchaseorderdetail_packing");
                                 // The detail columns are renamed to the purchaseorder_ names of
                                 // the whatsAppOrder work table so that the bulk insert matches
                                 // them by name.
-                                POCMD_ltemp.Columns["purchaseorderdetail_purchaseordernumber"].ColumnName = "purchaseorder_number";
-                                POCMD_ltemp.Columns["purchaseorderdetail_buyercode"].ColumnName = "purchaseorder_buyercode";
-                                POCMD_ltemp.Columns["purchaseorderdetail_productcode"].ColumnName = "purchaseorder_productcode";
-                                POCMD_ltemp.Columns["purchaseorderdetail_quantity"].ColumnName = "purchaseorder_quantity";
-                                POCMD_ltemp.Columns["purchaseorderdetail_freequantity"].ColumnName = "purchaseorder_freequantity";
-                                POCMD_ltemp.Columns["purchaseorderdetail_mrprate"].ColumnName = "purchaseorder_mrprate";
-                                POCMD_ltemp.Columns["purchaseorderdetail_sellrate"].ColumnName = "purchaseorder_sellrate";
-                                POCMD_ltemp.Columns["purchaseorderdetail_scheme"].ColumnName = "purchaseorder_scheme";
-                                POCMD_ltemp.Columns["purchaseorderdetail_sellernote"].ColumnName = "purchaseorder_sellernote";
+                                ldtOrderDetails.Columns["purchaseorderdetail_purchaseordernumber"].ColumnName = "purchaseorder_number";
+                                ldtOrderDetails.Columns["purchaseorderdetail_buyercode"].ColumnName = "purchaseorder_buyercode";
+                                ldtOrderDetails.Columns["purchaseorderdetail_productcode"].ColumnName = "purchaseorder_productcode";
+                                ldtOrderDetails.Columns["purchaseorderdetail_quantity"].ColumnName = "purchaseorder_quantity";
+                                ldtOrderDetails.Columns["purchaseorderdetail_freequantity"].ColumnName = "purchaseorder_freequantity";
+                                ldtOrderDetails.Columns["purchaseorderdetail_mrprate"].ColumnName = "purchaseorder_mrprate";
+                                ldtOrderDetails.Columns["purchaseorderdetail_sellrate"].ColumnName = "purchaseorder_sellrate";
+                                ldtOrderDetails.Columns["purchaseorderdetail_scheme"].ColumnName = "purchaseorder_scheme";
+                                ldtOrderDetails.Columns["purchaseorderdetail_sellernote"].ColumnName = "purchaseorder_sellernote";
 
                                 Ordsqf.ExecuteQuery("select top 1 [purchaseorder_number] ,[purchaseorder_buyercode]"
                                                 + ",[purchaseorder_productcode],[purchaseorder_quantity] ,[purchaseorder_freequantity] ,[purchaseorder_mrprate]"
                                                 + ",  [purchaseorder_sellrate],[purchaseorder_scheme],[purchaseorder_sellernote] into " + lTempTable1 + " from whatsAppOrder with(nolock) where 1 >2");
-                                Ordsqf.SqlBulkInsert(POCMD_ltemp, "dbo." + lTempTable1, "select top 1 * from " + lTempTable1);
+                                Ordsqf.SqlBulkInsert(ldtOrderDetails, "dbo." + lTempTable1, "select top 1 * from " + lTempTable1);
                                 Ordsqf.ExecuteQuery("delete zz from " + lTempTable1 + " zz with(nolock) left join acm a with(nolock) on a.Altercode = zz.purchaseorder_buyercode where a.Altercode is null and zz.purchaseorder_buyercode is not null");
 
                                 // Detail lines are de-duplicated per order: if any line of an
                                 // order already exists, all incoming lines for that order number
                                 // and buyer are dropped.
-                                lGZipText = @"delete zz from whatsAppOrder w inner join " + lTempTable1 + " zz on w.purchaseorder_number=zz.purchaseorder_number and w.purchaseorder_buyercode = zz.purchaseorder_buyercode";
-                                Ordsqf.ExecuteQuery(lGZipText);
-                                POCMD_ltemp = Ordsqf.ExecuteDataTable("select * from " + lTempTable1);
-                                if (POCMD_ltemp.Rows.Count > 0)
+                                lQryTxt = @"delete zz from whatsAppOrder w inner join " + lTempTable1 + " zz on w.purchaseorder_number=zz.purchaseorder_number and w.purchaseorder_buyercode = zz.purchaseorder_buyercode";
+                                Ordsqf.ExecuteQuery(lQryTxt);
+                                ldtOrderDetails = Ordsqf.ExecuteDataTable("select * from " + lTempTable1);
+                                if (ldtOrderDetails.Rows.Count > 0)
                                 {
-                                    lGZipText = @"insert into  whatsAppOrder ([purchaseorder_number] ,[purchaseorder_buyercode] "
+                                    lQryTxt = @"insert into  whatsAppOrder ([purchaseorder_number] ,[purchaseorder_buyercode] "
                                                + " ,[purchaseorder_productcode],[purchaseorder_quantity] ,[purchaseorder_freequantity] ,[purchaseorder_mrprate]"
                                                + ", [purchaseorder_sellrate],[purchaseorder_scheme],[purchaseorder_sellernote])"
                                                + "select [purchaseorder_number] ,[purchaseorder_buyercode] "
                                                + ",[purchaseorder_productcode],[purchaseorder_quantity] ,[purchaseorder_freequantity] ,[purchaseorder_mrprate]"
                                                + ", [purchaseorder_sellrate],[purchaseorder_scheme],[purchaseorder_sellernote] from " + lTempTable1;
-                                    Ordsqf.ExecuteQuery(lGZipText);
+                                    Ordsqf.ExecuteQuery(lQryTxt);
                                 }
 
 
@@ -808,7 +805,7 @@ namespace DalvaTix
                                 {
                                     string JSONresult;
                                     JSONresult = JsonConvert.SerializeObject(poUpd_ltemp);
-                                    lObj.mStrResponseOrd = Ordlib.PostRequest(pUpdatePOrderStatus, JSONresult, "FILLRACKS");
+                                    lObj.mStrResponseOrd = Ordlib.PostRequest(pUpdatePOrderStatus, JSONresult, lObj.gFillRacksUserType);
                                     Ordlib.CreateErroLog("Orders Update Status----------" + lObj.mStatusCodeOrd.ToString() + System.Environment.NewLine + lObj.mStrResponseOrd + System.Environment.NewLine + "----------Request---------- " + System.Environment.NewLine + JSONresult
                                                         , "OrdersUpdateStatus.txt");
                                 }
@@ -844,14 +841,14 @@ namespace DalvaTix
         }
         public void UpdateOrderInPorder()
         {
-            String lGZipText = "";
+            String lQryTxt = "";
             try
             {
                 // Headers whose number already appears in PorderCount as OrdType 'MAGENTO' are
                 // marked done up front, so they are never turned into a second order.
-                lGZipText = "Update w set Mark = '#' from whatsAppOrderCount w with(nolock) inner join PorderCount p with(nolock) on p.CustOrdNo = w.purchaseorder_number "
+                lQryTxt = "Update w set Mark = '#' from whatsAppOrderCount w with(nolock) inner join PorderCount p with(nolock) on p.CustOrdNo = w.purchaseorder_number "
                              + "and p.OrdType ='MAGENTO' ";
-                Ordsqf.ExecuteQuery(lGZipText);
+                Ordsqf.ExecuteQuery(lQryTxt);
                 SqlTransaction trans = null;
                 // Only headers that have detail lines and are still unmarked are converted. A
                 // header whose details have not arrived waits for a later cycle.
@@ -881,25 +878,25 @@ namespace DalvaTix
                                 // All detail lines of one WhatsApp order share the one Ordno. The
                                 // buyer is resolved from acm by altercode, so an unknown code
                                 // gives a null acno.
-                                lGZipText = "Insert into Porder (Ordno,PorderNo,odt,acno,slcd,itemc,qty,fqty,Orderdt,mrp,srate,mtime,Tag,uid) "
+                                lQryTxt = "Insert into Porder (Ordno,PorderNo,odt,acno,slcd,itemc,qty,fqty,Orderdt,mrp,srate,mtime,Tag,uid) "
                                               + " select " + lFinalRCnt.ToString() + ",purchaseorder_number,'" + DateTime.Now.ToString("dd-MMM-yyyy") + "',(select code from acm with(nolock) where altercode = '" + SqlText(drTmp["purchaseorder_buyercode"]) + "'),'CL', purchaseorder_productcode,purchaseorder_quantity,purchaseorder_freequantity, "
                                               + " '" + DateTime.Now.ToString("dd-MMM-yyyy") + "',purchaseorder_mrprate,purchaseorder_sellrate,'" + DateTime.Now.ToString("HH:mm tt") + "','N','WHATSAPP' " 
                                               + "from whatsAppOrder with(nolock) where purchaseorder_number = '" + SqlText(drTmp["purchaseorder_number"]) + "' and purchaseorder_buyercode='" + SqlText(drTmp["purchaseorder_buyercode"]) + "' ";
-                                Ordsqf.ExecuteQuery(lGZipText, ref trans);
+                                Ordsqf.ExecuteQuery(lQryTxt, ref trans);
 
-                                lGZipText = "insert into PorderCount(OrdNo,Odt,CustOrdNo,acno,Sman,DownloadDate,Tag,OrdType,Narr1) "
+                                lQryTxt = "insert into PorderCount(OrdNo,Odt,CustOrdNo,acno,Sman,DownloadDate,Tag,OrdType,Narr1) "
                                         + "select distinct " + lFinalRCnt.ToString() + ",'" + DateTime.Now.ToString("dd-MMM-yyyy") + "',purchaseorder_number,(select code from acm with(nolock) where altercode = '" + SqlText(drTmp["purchaseorder_buyercode"]) + "'),"
                                         + "isnull((select m.code from master m with(nolock) where m.slcd='SM' and altercode = purchaseorder_salesmancode),0), '" + DateTime.Now.ToString("dd-MMM-yyyy") + "','N','WHATSAPP',left(purchaseorder_sellernote,255) as purchaseorder_sellernote"
                                         + " from whatsAppOrderCount with(nolock) where purchaseorder_number = '" + SqlText(drTmp["purchaseorder_number"]) + "' and purchaseorder_buyercode='" + SqlText(drTmp["purchaseorder_buyercode"]) + "' ";
-                                Ordsqf.ExecuteQuery(lGZipText, ref trans);
+                                Ordsqf.ExecuteQuery(lQryTxt, ref trans);
 
 
                                 // Marking the header '#' inside the same transaction means that
                                 // either the order is fully created and marked, or neither
                                 // happens. A failed order therefore stays unmarked and is retried
                                 // next cycle.
-                                lGZipText = "Update whatsAppOrderCount set Mark = '#' where purchaseorder_number = '" + SqlText(drTmp["purchaseorder_number"]) + "' and purchaseorder_buyercode='" + SqlText(drTmp["purchaseorder_buyercode"]) + "' ";
-                                Ordsqf.ExecuteQuery(lGZipText, ref trans);
+                                lQryTxt = "Update whatsAppOrderCount set Mark = '#' where purchaseorder_number = '" + SqlText(drTmp["purchaseorder_number"]) + "' and purchaseorder_buyercode='" + SqlText(drTmp["purchaseorder_buyercode"]) + "' ";
+                                Ordsqf.ExecuteQuery(lQryTxt, ref trans);
 
                                 trans.Commit();
                                 lObj.conOrd.Close();
@@ -928,14 +925,13 @@ namespace DalvaTix
         {
             string json = "";
             string tempTable = "zzTempTableBuyers";            
-            int totalRowsProcessed = 0;
             string UpdateCode = "#WHAPP";
             string updateCodeSyncCode = "";
             string apiUrl = lObj.gFillRacksWhatsAppUrl + "/buyers";
             try
             {
                 sqf.DropTable(tempTable);
-                string sqlCHStocks = "SELECT " +
+                string sqlCreateTemp = "SELECT " +
                     "    a.name AS buyer_name," +
                     " a.code AS syncCode, " +
                     "'" + lObj.gRegcode + "' " + "AS buyer_firmcode, " +
@@ -976,17 +972,16 @@ namespace DalvaTix
                     " LEFT JOIN master cat with(nolock) ON cat.code = ae.CustCat AND cat.slcd = 'CC' " +
                     " WHERE a.slcd = 'CL' and a.status <> '*' and a.flag <> '#HIDE' and (a.SyncMark NOT like '%" + UpdateCode + "%' or isnull(a.SyncMark,'') ='')";
               
-                sqf.ExecuteQuery(sqlCHStocks);
+                sqf.ExecuteQuery(sqlCreateTemp);
                 while (true)
                 {
-                    string sqlGetBatch = $"SELECT TOP {10000} * FROM {tempTable} with(nolock)";
+                    string sqlGetBatch = $"SELECT TOP 10000 * FROM {tempTable} with(nolock)";
                     DataTable batchDataTable = sqf.ExecuteDataTable(sqlGetBatch);
                     int rowsInBatch = batchDataTable.Rows.Count;
                     if (rowsInBatch == 0)
                     {
                         break;
                     }
-                    totalRowsProcessed += rowsInBatch;
                     // Buyer codes are collected before the syncCode column is dropped. They drive
                     // both the SyncMark update and the work-table delete, and each must be an int.
                     updateCodeSyncCode = string.Join(",", batchDataTable.AsEnumerable().Select(row => row.Field<int>("syncCode")));
@@ -1029,14 +1024,13 @@ namespace DalvaTix
         {
             string json = "";
             string tempTable = "zzTempTableSalesman";
-            int totalRowsProcessed = 0;
             string UpdateCode = "#WHAPP";
             string updateCodeSyncCode = "";
             string apiUrl = lObj.gFillRacksWhatsAppUrl + "/salesman";
             try
             {
                 sqf.DropTable(tempTable);
-                string sqlCHStocks = "SELECT " +
+                string sqlCreateTemp = "SELECT " +
                     "a.name AS salesman_buyercode," +
                     "'" + lObj.gRegcode + "' " + "AS salesman_firmcode, " +
                     "    a.altercode AS salesman_name, " +
@@ -1050,17 +1044,16 @@ namespace DalvaTix
                     " LEFT JOIN master m with(nolock) ON m.code = a.sman AND m.slcd = 'SM' " +
                     " WHERE a.slcd = 'CL' and a.status <> '*' and a.flag <> '#HIDE' and (a.SyncMark NOT like '%" + UpdateCode + "%' or isnull(a.SyncMark,'') ='')";
 
-                sqf.ExecuteQuery(sqlCHStocks);
+                sqf.ExecuteQuery(sqlCreateTemp);
                 while (true)
                 {
-                    string sqlGetBatch = $"SELECT TOP {10000} * FROM {tempTable} with(nolock)";
+                    string sqlGetBatch = $"SELECT TOP 10000 * FROM {tempTable} with(nolock)";
                     DataTable batchDataTable = sqf.ExecuteDataTable(sqlGetBatch);
                     int rowsInBatch = batchDataTable.Rows.Count;
                     if (rowsInBatch == 0)
                     {
                         break;
                     }
-                    totalRowsProcessed += rowsInBatch;
                     updateCodeSyncCode = string.Join(",", batchDataTable.AsEnumerable().Select(row => row.Field<int>("syncCode")));
                     batchDataTable.Columns.Remove("syncCode");
 
@@ -1094,7 +1087,6 @@ namespace DalvaTix
         {
             string json = "";
             string tempTable = "zzTempTableProducts";
-            int totalRowsProcessed = 0;
             const string UpdateCode = "QtyWHAPP";
             string updateCodeSyncCode = "";
             string apiUrl = lObj.gFillRacksWhatsAppUrl + "/products";
@@ -1121,7 +1113,7 @@ namespace DalvaTix
                 // be sent.
                 sqf.ExecuteQuery("insert into ItemAPISync (itemc) select code from item with (nolock) where code > 0 and code not in (select itemc from ItemAPISync)");
 
-                string sqlCHStocks = "select i.name as product_name,i.code as syncCode, '" + lObj.gRegcode + "' as product_firmcode, i.code as product_code,'' as product_brandname, "
+                string sqlCreateTemp = "select i.name as product_name,i.code as syncCode, '" + lObj.gRegcode + "' as product_firmcode, i.code as product_code,'' as product_brandname, "
                                 + " '' as product_brandcode, i.Pic as product_packing, i.Box as product_boxquantity, i.ItCase as product_casequantity, "
                                 + " i.Mrp as product_mrprate,i.Srate as product_sellrate,i.PurNetRate as product_purchaserate,'' as product_manufacturername, "
                                 + " '' as product_manufacturercode,i.Compname as product_companyname,i.Compcode as product_companycode,i.CGST as product_cgstrate, "
@@ -1133,17 +1125,16 @@ namespace DalvaTix
                                             " inner join ItemAPISync it with(nolock) on i.code = it.itemc " +
                                  " where i.code > 0 and i.status <> '*' and i.flag <> '#HIDE' and " +
                                         " (i.clqty <> it." + UpdateCode + " or it." + UpdateCode + " is null)";
-                sqf.ExecuteQuery(sqlCHStocks);
+                sqf.ExecuteQuery(sqlCreateTemp);
                 while (true)
                 {
-                    string sqlGetBatch = $"SELECT TOP {10000} * FROM {tempTable} with(nolock)";
+                    string sqlGetBatch = $"SELECT TOP 10000 * FROM {tempTable} with(nolock)";
                     DataTable batchDataTable = sqf.ExecuteDataTable(sqlGetBatch);
                     int rowsInBatch = batchDataTable.Rows.Count;
                     if (rowsInBatch == 0)
                     {
                         break;
                     }
-                    totalRowsProcessed += rowsInBatch;
                     // The ids come from the batch just read and are joined into an IN list. For
                     // example, codes 12, 15 and 40 become "12,15,40". Field<int> throws if
                     // syncCode is not an int column, and that exception ends the whole sync
@@ -1194,7 +1185,6 @@ namespace DalvaTix
         {
             string json = "";
             string tempTable = "zzTempTableStocks";
-            int totalRowsProcessed = 0;
             string updateCodeSyncCode = "";
             string apiUrl = lObj.gFillRacksWhatsAppUrl + "/stocks";
 
@@ -1202,23 +1192,22 @@ namespace DalvaTix
             {
                 sqf.DropTable(tempTable);
 
-                string sqlCHStocks = "select i.code as stock_productcode,i.code as syncCode,'" + lObj.gRegcode + "' as stock_firmcode,i.Box as stock_boxquantity,'' as stock_loosequantity, "
+                string sqlCreateTemp = "select i.code as stock_productcode,i.code as syncCode,'" + lObj.gRegcode + "' as stock_firmcode,i.Box as stock_boxquantity,'' as stock_loosequantity, "
                                 + " i.clqty as stock_totalstock, '' as stock_branchcode,'' as stock_branchname,'' as stock_warehousecode,'' as stock_warehousename "
                                 + " into " + tempTable + " FROM item i with(nolock) "
                                 + " WHERE i.code > 0 and i.status <> '*' and i.flag <> '#HIDE' " ;
-                sqf.ExecuteQuery(sqlCHStocks);
+                sqf.ExecuteQuery(sqlCreateTemp);
                 while (true)
                 {
                     // Stocks keep no sync mark, so every active item with a positive code is
                     // posted on every master cycle, in batches of 10000.
-                    string sqlGetBatch = $"SELECT TOP {10000} * FROM {tempTable} with(nolock) ";
+                    string sqlGetBatch = $"SELECT TOP 10000 * FROM {tempTable} with(nolock) ";
                     DataTable batchDataTable = sqf.ExecuteDataTable(sqlGetBatch);
                     int rowsInBatch = batchDataTable.Rows.Count;
                     if (rowsInBatch == 0)
                     {
                         break;
                     }
-                    totalRowsProcessed += rowsInBatch;
                     updateCodeSyncCode = string.Join(",", batchDataTable.AsEnumerable().Select(row => row.Field<int>("syncCode")));
                     batchDataTable.Columns.Remove("syncCode");
 
@@ -1250,14 +1239,13 @@ namespace DalvaTix
         {
             string json = "";
             string tempTable = "zzTempTableSchemes";
-            int totalRowsProcessed = 0;
             string updateCodeSyncCode = "";
             string apiUrl = lObj.gFillRacksWhatsAppUrl + "/schemes";
             
             try
             {
                 sqf.DropTable(tempTable);
-                string sqlCHStocks = "select case when ie.SyncSScm1 <> 0 and isnull(Add_sc,'Q') <>'P' then convert(nvarchar,ie.SyncSScm1) + '+' + convert(nvarchar,ie.Syncsscm2) else '' End AS scheme_quantityschemes, "
+                string sqlCreateTemp = "select case when ie.SyncSScm1 <> 0 and isnull(Add_sc,'Q') <>'P' then convert(nvarchar,ie.SyncSScm1) + '+' + convert(nvarchar,ie.Syncsscm2) else '' End AS scheme_quantityschemes, "
                                 + " '" + lObj.gRegcode + "' as scheme_firmcode," +
                "i.code as scheme_productcode,''  as scheme_fromdate,'' as scheme_todate,'' AS scheme_discountschemes,'' AS scheme_1, 0 AS scheme_1_quantity, 0 AS scheme_1_free,  " +
                " case when ie.SyncSScm1 <> 0 and isnull(Add_sc,'Q')='P' then convert(nvarchar,ie.SyncSScm1 +ie.SyncSscm2) + '+' + convert(nvarchar,convert(decimal(18,2),((ie.Syncsscm2/(ie.SyncSScm1 + ie.SyncSscm2))*100))) + '%' else '' End AS scheme_1_discountpercentage, " +
@@ -1266,17 +1254,16 @@ namespace DalvaTix
                " convert(int,case when i.Hscm='Y' and ie.SyncSScm1>0 then (case when '" + lObj.gSaleScmByPer + "' = 'Y' then case when ie.HScmQty>0 then ie.HScmQty else ((ie.SyncSScm1+ie.SyncSscm2)/2)+.99 end else ((ie.SyncSScm1)/2)+.99 end) else 0 end) as scheme_halfschemequantity " +
                " into " + tempTable + " from item i with(nolock) left join itemextra ie with(nolock) on (ie.itemc=i.code) " +
                " where ie.SyncSScm1<> 0 order by convert(int,i.code) ";
-                sqf.ExecuteQuery(sqlCHStocks);
+                sqf.ExecuteQuery(sqlCreateTemp);
                 while (true)
                 {
-                    string sqlGetBatch = $"SELECT TOP {10000} * FROM {tempTable} with(nolock) ";
+                    string sqlGetBatch = $"SELECT TOP 10000 * FROM {tempTable} with(nolock) ";
                     DataTable batchDataTable = sqf.ExecuteDataTable(sqlGetBatch);
                     int rowsInBatch = batchDataTable.Rows.Count;
                     if (rowsInBatch == 0)
                     {
                         break;
                     }
-                    totalRowsProcessed += rowsInBatch;
                     // The product code is used as the batch key here. This assumes one work-table
                     // row per product, which holds because item and itemextra are joined one to
                     // one on itemc.
@@ -1334,9 +1321,9 @@ namespace DalvaTix
                     sqf.DropTable(tempTableBatch);
                     // Fifty invoice headers are taken per pass. Their detail rows are grouped into
                     // one object per invoice below.
-                    sqf.ExecuteQuery($"Select TOP {50} * into {tempTableBatch} from {tempTable} with(nolock)");
-                    int delCnt = sqf.RecordCount("select count(*) from " + tempTableBatch + " with(nolock) ");
-                    if (delCnt == 0)
+                    sqf.ExecuteQuery($"Select TOP 50 * into {tempTableBatch} from {tempTable} with(nolock)");
+                    int batchCount = sqf.RecordCount("select count(*) from " + tempTableBatch + " with(nolock) ");
+                    if (batchCount == 0)
                     {
                         break;
                     }
@@ -1436,8 +1423,8 @@ namespace DalvaTix
 
                     // Headers are removed from the work table by number, type and date after every
                     // post, success or not.
-                    string condition = "DELETE s FROM " + tempTable + " s inner join " + tempTableBatch + " zz on s.vno=zz.vno and s.vtyp=zz.vtyp and s.vdt=zz.vdt";
-                    sqf.ExecuteQuery(condition);
+                    string deleteQuery = "DELETE s FROM " + tempTable + " s inner join " + tempTableBatch + " zz on s.vno=zz.vno and s.vtyp=zz.vtyp and s.vdt=zz.vdt";
+                    sqf.ExecuteQuery(deleteQuery);
                 }
             }
             catch (Exception ex)
@@ -1467,9 +1454,9 @@ namespace DalvaTix
                     Invsqf.DropTable(tempTableBatch);
                     // The batch is a single salepurchase1 row. Each POST therefore carries one
                     // invoice, and the success mark below applies to exactly that invoice.
-                    Invsqf.ExecuteQuery($"Select TOP {1} * into {tempTableBatch} from {tempTable} with(nolock)");
-                    int delCnt = Invsqf.RecordCount("select count(*) from " + tempTableBatch + " with(nolock) ");
-                    if (delCnt == 0)
+                    Invsqf.ExecuteQuery($"Select TOP 1 * into {tempTableBatch} from {tempTable} with(nolock)");
+                    int batchCount = Invsqf.RecordCount("select count(*) from " + tempTableBatch + " with(nolock) ");
+                    if (batchCount == 0)
                     {
                         break;
                     }
@@ -1685,8 +1672,8 @@ namespace DalvaTix
                     // The header row is removed from the work table whether or not the post
                     // succeeded, so every invoice is tried at most once per cycle. A failed
                     // invoice is retried on the next cycle because syncMisc stays unmarked.
-                    string condition = "DELETE s FROM " + tempTable + " s inner join " + tempTableBatch + " zz on s.vno=zz.vno and s.vtyp=zz.vtyp and s.vdt=zz.vdt";
-                    Invsqf.ExecuteQuery(condition);
+                    string deleteQuery = "DELETE s FROM " + tempTable + " s inner join " + tempTableBatch + " zz on s.vno=zz.vno and s.vtyp=zz.vtyp and s.vdt=zz.vdt";
+                    Invsqf.ExecuteQuery(deleteQuery);
                 }
             }
             catch (Exception ex)
@@ -1722,7 +1709,7 @@ namespace DalvaTix
                 while (true)
                 {
                     sqf.DropTable(tempTableBatch);
-                    sqf.ExecuteQuery($"Select TOP {500} * into {tempTableBatch} from {tempTable} with(nolock)");
+                    sqf.ExecuteQuery($"Select TOP 500 * into {tempTableBatch} from {tempTable} with(nolock)");
                     // The post body is built from the whole work table, not the 500-row batch.
                     // Only the batch rows are marked and deleted afterwards, so the rows left over
                     // are posted again on the following passes.
@@ -1760,8 +1747,8 @@ namespace DalvaTix
 
                     // The batch rows are removed whether or not the post succeeded, so the loop
                     // ends once the work table is empty.
-                    string condition1 = "DELETE z FROM " + tempTable + " z inner join " + tempTableBatch + " zz with(nolock) on z.vno= zz.vno and z.vtype= zz.vtype and z.PO_date = zz.PO_date and zz.srl = z.Srl and zz.status = z.status" ;
-                    sqf.ExecuteQuery(condition1);
+                    string deleteQuery = "DELETE z FROM " + tempTable + " z inner join " + tempTableBatch + " zz with(nolock) on z.vno= zz.vno and z.vtype= zz.vtype and z.PO_date = zz.PO_date and zz.srl = z.Srl and zz.status = z.status" ;
+                    sqf.ExecuteQuery(deleteQuery);
                 }
             }
             catch (Exception ex)
@@ -1799,7 +1786,7 @@ namespace DalvaTix
                 while (true)
                 {
                     sqf.DropTable(tempTableBatch);
-                    sqf.ExecuteQuery($"Select TOP {500} * into {tempTableBatch} from {tempTable} with(nolock)");
+                    sqf.ExecuteQuery($"Select TOP 500 * into {tempTableBatch} from {tempTable} with(nolock)");
                     string sqlGetBatch = "select * from " + tempTableBatch + " with(nolock) ";
                     DataTable batchDataTable = sqf.ExecuteDataTable(sqlGetBatch);
                     int rowsInBatch = batchDataTable.Rows.Count;
@@ -1826,8 +1813,8 @@ namespace DalvaTix
                                             , "CreateDeliveryResponseError.txt");
                     }
 
-                    string condition1 = "DELETE z FROM " + tempTable + " z inner join " + tempTableBatch + " zz with(nolock) on zz.delivery_number = z.delivery_number and zz.delivery_buyercode = z.delivery_buyercode and zz.delivery_invoicebarcode = z.delivery_invoicebarcode";
-                    sqf.ExecuteQuery(condition1);
+                    string deleteQuery = "DELETE z FROM " + tempTable + " z inner join " + tempTableBatch + " zz with(nolock) on zz.delivery_number = z.delivery_number and zz.delivery_buyercode = z.delivery_buyercode and zz.delivery_invoicebarcode = z.delivery_invoicebarcode";
+                    sqf.ExecuteQuery(deleteQuery);
                 }
             }
             catch (Exception ex)
@@ -1868,7 +1855,7 @@ namespace DalvaTix
                 while (true)
                 {
                     sqf.DropTable(tempTableBatch);
-                    sqf.ExecuteQuery($"Select TOP {500} * into {tempTableBatch} from {tempTable} with(nolock)");
+                    sqf.ExecuteQuery($"Select TOP 500 * into {tempTableBatch} from {tempTable} with(nolock)");
                     // The same pattern applies here: the body covers the whole work table while
                     // marking and deleting use the 500-row batch.
                     string sqlGetBatch = "select delivery_number,delivery_date,delivery_status from " + tempTable + " with(nolock) ";
@@ -1897,8 +1884,8 @@ namespace DalvaTix
                         lib.CreateErroLog("DeliveryStatus Response----------" + lObj.mStatusCode.ToString() + System.Environment.NewLine + lObj.mStrResponse + System.Environment.NewLine + "----------Request---------- " + System.Environment.NewLine + json,"DeliveryStatusResponseError.txt");
                     }
 
-                    string condition = "DELETE z FROM " + tempTable + " z inner join " + tempTableBatch + " zz with(nolock) on z.vno= zz.vno and z.vtype= zz.vtype and z.delivery_date = zz.delivery_date and zz.srl = z.Srl and zz.status = z.status";
-                    sqf.ExecuteQuery(condition);
+                    string deleteQuery = "DELETE z FROM " + tempTable + " z inner join " + tempTableBatch + " zz with(nolock) on z.vno= zz.vno and z.vtype= zz.vtype and z.delivery_date = zz.delivery_date and zz.srl = z.Srl and zz.status = z.status";
+                    sqf.ExecuteQuery(deleteQuery);
                 }
             }
             catch (Exception ex)
