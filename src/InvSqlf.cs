@@ -90,8 +90,7 @@ namespace DalvaTix
             using (SqlCommand com = new SqlCommand(str, lObj.conInv, lTrn))
             {
                 com.CommandTimeout = 200;
-                int a = (int)com.ExecuteScalar();
-                value = (a == 0 ? 0 : a);
+                value = (int)com.ExecuteScalar();
             }
             return value;
         }
@@ -157,8 +156,7 @@ namespace DalvaTix
             using (SqlCommand com = new SqlCommand(str, lObj.conInv))
             {
                 com.CommandTimeout = 200;
-                int a = (int)com.ExecuteScalar();
-                value = (a == 0 ? 0 : a);
+                value = (int)com.ExecuteScalar();
             }
             return value;
         }
@@ -262,14 +260,11 @@ namespace DalvaTix
         /// </summary>
         public long FinancialYear(DateTime mDate)
         {
-            mDate = Convert.ToDateTime(mDate);
-            long lReturnValue;
             int myear = mDate.Year;
             int mMonth = mDate.Month;
             if (mMonth < 4)
                 myear = myear - 1;
-            lReturnValue = myear;
-            return lReturnValue;
+            return myear;
         }
 
         

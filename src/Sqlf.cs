@@ -89,8 +89,7 @@ namespace DalvaTix
             using (SqlCommand com = new SqlCommand(str, lObj.con, lTrn))
             {
                 com.CommandTimeout = 200;
-                int a = (int)com.ExecuteScalar();
-                value = (a == 0 ? 0 : a);
+                value = (int)com.ExecuteScalar();
             }
             return value;
         }
@@ -155,8 +154,7 @@ namespace DalvaTix
             using (SqlCommand com = new SqlCommand(str, lObj.con))
             {
                 com.CommandTimeout = 200;
-                int a = (int)com.ExecuteScalar();
-                value = (a == 0 ? 0 : a);
+                value = (int)com.ExecuteScalar();
             }
             return value;
         }
@@ -259,14 +257,11 @@ namespace DalvaTix
         /// </summary>
         public long FinancialYear(DateTime mDate)
         {
-            mDate = Convert.ToDateTime(mDate);
-            long lReturnValue;
             int myear = mDate.Year;
             int mMonth = mDate.Month;
             if (mMonth < 4)
                 myear = myear - 1;
-            lReturnValue = myear;
-            return lReturnValue;
+            return myear;
         }
 
         
