@@ -185,9 +185,9 @@ namespace DalvaTix
         {
             byte[] buffer = Encoding.UTF8.GetBytes(text);
             var memoryStream = new MemoryStream();
-            using (var gZipStream = new DeflateStream(memoryStream, CompressionMode.Compress, true))
+            using (var deflateStream = new DeflateStream(memoryStream, CompressionMode.Compress, true))
             {
-                gZipStream.Write(buffer, 0, buffer.Length);
+                deflateStream.Write(buffer, 0, buffer.Length);
             }
 
             memoryStream.Position = 0;
@@ -195,27 +195,27 @@ namespace DalvaTix
             var compressedData = new byte[memoryStream.Length];
             memoryStream.Read(compressedData, 0, compressedData.Length);
 
-            var gZipBuffer = new byte[compressedData.Length + 4];
-            Buffer.BlockCopy(compressedData, 0, gZipBuffer, 4, compressedData.Length);
-            Buffer.BlockCopy(BitConverter.GetBytes(buffer.Length), 0, gZipBuffer, 0, 4);
-            return Convert.ToBase64String(gZipBuffer);
+            var prefixedBuffer = new byte[compressedData.Length + 4];
+            Buffer.BlockCopy(compressedData, 0, prefixedBuffer, 4, compressedData.Length);
+            Buffer.BlockCopy(BitConverter.GetBytes(buffer.Length), 0, prefixedBuffer, 0, 4);
+            return Convert.ToBase64String(prefixedBuffer);
         }
 
         public string DecompressString(string compressedText)
         {
-            byte[] gZipBuffer = Convert.FromBase64String(compressedText);
+            byte[] prefixedBuffer = Convert.FromBase64String(compressedText);
             using (var memoryStream = new MemoryStream())
             {
-                int dataLength = BitConverter.ToInt32(gZipBuffer, 0);
-                memoryStream.Write(gZipBuffer, 4, gZipBuffer.Length - 4);
+                int dataLength = BitConverter.ToInt32(prefixedBuffer, 0);
+                memoryStream.Write(prefixedBuffer, 4, prefixedBuffer.Length - 4);
 
                 var buffer = new byte[dataLength];
 
                 memoryStream.Position = 0;
-                using (var gZipStream = new DeflateStream(memoryStream, CompressionMode.Decompress))
+                using (var deflateStream = new DeflateStream(memoryStream, CompressionMode.Decompress))
                 {
                     int count, total = 0;
-                    while (total < buffer.Length && (count = gZipStream.Read(buffer, total, buffer.Length - total)) > 0)
+                    while (total < buffer.Length && (count = deflateStream.Read(buffer, total, buffer.Length - total)) > 0)
                         total += count;
                 }
 

@@ -277,9 +277,9 @@ namespace DalvaTix
             var ms = new MemoryStream();
             // leaveOpen is true so ms can still be read. The deflate data is only complete once
             // the stream is disposed at the end of this using block.
-            using (var zip = new System.IO.Compression.DeflateStream(ms, CompressionMode.Compress, true))
+            using (var deflateStream = new System.IO.Compression.DeflateStream(ms, CompressionMode.Compress, true))
             {
-                zip.Write(buffer, 0, buffer.Length);
+                deflateStream.Write(buffer, 0, buffer.Length);
             }
 
             ms.Position = 0;
@@ -287,12 +287,12 @@ namespace DalvaTix
             var compressed = new byte[ms.Length];
             ms.Read(compressed, 0, compressed.Length);
 
-            var gzBuffer = new byte[compressed.Length + 4];
-            Buffer.BlockCopy(compressed, 0, gzBuffer, 4, compressed.Length);
+            var prefixedBuffer = new byte[compressed.Length + 4];
+            Buffer.BlockCopy(compressed, 0, prefixedBuffer, 4, compressed.Length);
             // The prefix is the UTF-8 byte count, not the char count, in machine byte order
             // (little-endian on Windows). For "abc" the buffer starts 03 00 00 00.
-            Buffer.BlockCopy(BitConverter.GetBytes(buffer.Length), 0, gzBuffer, 0, 4);
-            return Convert.ToBase64String(gzBuffer);
+            Buffer.BlockCopy(BitConverter.GetBytes(buffer.Length), 0, prefixedBuffer, 0, 4);
+            return Convert.ToBase64String(prefixedBuffer);
         }
 
         /// <summary>
@@ -301,21 +301,21 @@ namespace DalvaTix
         /// </summary>
         public string DecompressString(string compressedText)
         {
-            byte[] gzBuffer = Convert.FromBase64String(compressedText);
+            byte[] prefixedBuffer = Convert.FromBase64String(compressedText);
             using (var ms = new MemoryStream())
             {
-                int msgLength = BitConverter.ToInt32(gzBuffer, 0);
-                ms.Write(gzBuffer, 4, gzBuffer.Length - 4);
+                int msgLength = BitConverter.ToInt32(prefixedBuffer, 0);
+                ms.Write(prefixedBuffer, 4, prefixedBuffer.Length - 4);
 
                 // The output buffer size comes from the stored length prefix, so the result is
                 // exactly that many bytes decoded as UTF-8.
                 var buffer = new byte[msgLength];
 
                 ms.Position = 0;
-                using (var zip = new System.IO.Compression.DeflateStream(ms, CompressionMode.Decompress))
+                using (var deflateStream = new System.IO.Compression.DeflateStream(ms, CompressionMode.Decompress))
                 {
                     Int32 read, total = 0;
-                    while (total < buffer.Length && (read = zip.Read(buffer, total, buffer.Length - total)) > 0)
+                    while (total < buffer.Length && (read = deflateStream.Read(buffer, total, buffer.Length - total)) > 0)
                         total += read;
                 }
 
