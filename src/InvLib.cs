@@ -259,8 +259,8 @@ namespace DalvaTix
 
         public string PostRequestToken(string ReqURL = "", string ReqString = "", string lUtype = "")
         {
-            Int32 StatusCodeInv;
-            string mStrResponse = "";
+            Int32 lStatusCode;
+            string lStrResponse = "";
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
@@ -282,33 +282,32 @@ namespace DalvaTix
 
                 using (HttpWebResponse resp = (HttpWebResponse)webReqAuth.GetResponse())
                 {
-                    StatusCodeInv = Convert.ToInt32(resp.StatusCode);
+                    lStatusCode = Convert.ToInt32(resp.StatusCode);
                     StreamReader reader = new StreamReader(resp.GetResponseStream());
-                    string errorMessage = resp.StatusCode.ToString();
-                    mStrResponse = reader.ReadToEnd().Trim();
+                    lStrResponse = reader.ReadToEnd().Trim();
                     reader.Close();
                 }
 
-                return mStrResponse.Trim();
+                return lStrResponse.Trim();
             }
             catch (WebException ex)
             {
                 HttpWebResponse resp = ex.Response as HttpWebResponse;
                 if (resp == null)
-                    return mStrResponse + " " + "Message :" + ex.Message;
+                    return lStrResponse + " " + "Message :" + ex.Message;
                 StreamReader reader = new StreamReader(ex.Response.GetResponseStream());
-                mStrResponse = reader.ReadToEnd();
-                StatusCodeInv = Convert.ToInt32(resp.StatusCode);
+                lStrResponse = reader.ReadToEnd();
+                lStatusCode = Convert.ToInt32(resp.StatusCode);
                 reader.Close();
-                return mStrResponse;
+                return lStrResponse;
             }
             catch (Exception ex)
             {
                 WebException webex = ex as WebException;
                 HttpWebResponse httpResponse = webex == null ? null : webex.Response as HttpWebResponse;
                 if (httpResponse != null)
-                    StatusCodeInv = Convert.ToInt32(httpResponse.StatusCode);
-                return mStrResponse + " " + "Message :" + ex.Message;
+                    lStatusCode = Convert.ToInt32(httpResponse.StatusCode);
+                return lStrResponse + " " + "Message :" + ex.Message;
             }
         }
 
@@ -336,7 +335,6 @@ namespace DalvaTix
                 {
                     lObj.mStatusCodeInv = Convert.ToInt32(resp.StatusCode);
                     StreamReader reader = new StreamReader(resp.GetResponseStream());
-                    string errorMessage = resp.StatusCode.ToString();
                     lObj.mStrResponseInv = reader.ReadToEnd().Trim();
 
                     if (lObj.mStatusCodeInv != 200 && lObj.mStrResponseInv == "")
@@ -489,7 +487,6 @@ namespace DalvaTix
                 {
                     lObj.mStatusCodeInv = Convert.ToInt32(resp.StatusCode);
                     StreamReader reader = new StreamReader(resp.GetResponseStream());
-                    string errorMessage = resp.StatusCode.ToString();
                     lObj.mStrResponseInv = reader.ReadToEnd().Trim();
 
                     if (lObj.mStatusCodeInv != 200 && lObj.mStrResponseInv == "")

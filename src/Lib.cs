@@ -130,17 +130,17 @@ namespace DalvaTix
         }
         public void CreateTransLog(String message, String lFileName = "")
         {
-            String gLogfile = AppDomain.CurrentDomain.BaseDirectory.ToString().Trim() + "\\TransPeriodLog";
+            String lDir = AppDomain.CurrentDomain.BaseDirectory.ToString().Trim() + "\\TransPeriodLog";
             try
             {
-                if (!Directory.Exists(gLogfile))
+                if (!Directory.Exists(lDir))
                 {
-                    Directory.CreateDirectory(gLogfile);
+                    Directory.CreateDirectory(lDir);
                 }
                 StreamWriter sw;
                 StackTrace stackTrace = new StackTrace();
 
-                sw = new StreamWriter(gLogfile + "\\TransLogFile.txt", true);
+                sw = new StreamWriter(lDir + "\\TransLogFile.txt", true);
                 sw.WriteLine(DateTime.Now.ToString() + " : \n\t" + message + Environment.NewLine + "\n-------------------------------------------------------------------------------\n");
                 sw.Flush();
                 sw.Close();
@@ -315,7 +315,6 @@ namespace DalvaTix
                 {
                     lStatusCode = Convert.ToInt32(httpResponse.StatusCode);
                     StreamReader reader = new StreamReader(httpResponse.GetResponseStream());
-                    String code = httpResponse.StatusCode.ToString();
                     lStrResponse = reader.ReadToEnd().Trim();
                     reader.Close();
                 }
@@ -373,7 +372,6 @@ namespace DalvaTix
                 {
                     lObj.mStatusCode = Convert.ToInt32(httpResponse.StatusCode);
                     StreamReader reader = new StreamReader(httpResponse.GetResponseStream());
-                    String code = httpResponse.StatusCode.ToString();
                     lObj.mStrResponse = reader.ReadToEnd().Trim();
                     if (lObj.mStatusCode != 200 && lObj.mStrResponse == "")
                     {
@@ -519,7 +517,6 @@ namespace DalvaTix
                 {
                     lObj.mStatusCodeInv = Convert.ToInt32(httpResponse.StatusCode);
                     StreamReader reader = new StreamReader(httpResponse.GetResponseStream());
-                    String code = httpResponse.StatusCode.ToString();
                     lObj.mStrResponseInv = reader.ReadToEnd().Trim();
                     if (lObj.mStatusCodeInv != 200 && lObj.mStrResponseInv == "")
                     {
@@ -604,7 +601,7 @@ namespace DalvaTix
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                WebRequest request = (WebRequest)WebRequest.Create(URI);
+                WebRequest request = WebRequest.Create(URI);
                 request.Method = "GET";
                 request.Headers["x-api-key"] = lObj.gFillRacksWhatsAppApiKey;
 

@@ -41,17 +41,17 @@ namespace DalvaTix
         /// </summary>
         public void CheckServerName()
         {
-            String[] lReadEndLines;
+            String[] lSyncLines;
             String lFileServName = AppDomain.CurrentDomain.BaseDirectory + "\\ServerName.txt";
             if (File.Exists(lFileServName))
             {
-                String[] FileEnd = File.ReadAllLines(lFileServName);
+                String[] lLines = File.ReadAllLines(lFileServName);
                 // Both the server and the database line are needed. A file with a single line is
                 // ignored as a whole, so a half-set pair is never used.
-                if (FileEnd.Count() > 1)
+                if (lLines.Count() > 1)
                 {
-                    lObj.gServerName = FileEnd[0].ToString();
-                    lObj.gDBaseName = FileEnd[1].ToString();
+                    lObj.gServerName = lLines[0].ToString();
+                    lObj.gDBaseName = lLines[1].ToString();
                 }
             }
             // This only logs. The method goes on and later connection attempts use whatever values
@@ -63,14 +63,14 @@ namespace DalvaTix
             String lFileServDetails = AppDomain.CurrentDomain.BaseDirectory + "\\ServerDetail.txt";
             if (File.Exists(lFileServDetails))
             {
-                String[] FileEnd = File.ReadAllLines(lFileServDetails);
-                if (FileEnd.Count() > 0)
+                String[] lLines = File.ReadAllLines(lFileServDetails);
+                if (lLines.Count() > 0)
                 {
-                    lObj.gServerUserID = FileEnd[0].ToString();
+                    lObj.gServerUserID = lLines[0].ToString();
                     // The password line is optional, so a file with only a user ID leaves the
                     // earlier password unchanged.
-                    if (FileEnd.Count() > 1)
-                        lObj.gServerUserPWD = FileEnd[1].ToString();
+                    if (lLines.Count() > 1)
+                        lObj.gServerUserPWD = lLines[1].ToString();
                 }
             }
             if (lObj.gServerUserID.Trim() == "")
@@ -78,14 +78,14 @@ namespace DalvaTix
                 WriteErroLog("Database Server Details not specified.", "");
             }
             String lFileSyncDetail = AppDomain.CurrentDomain.BaseDirectory + "\\SyncDetail.txt";
-            lReadEndLines = File.Exists(lFileSyncDetail) ? System.IO.File.ReadAllLines(lFileSyncDetail) : new String[0];
+            lSyncLines = File.Exists(lFileSyncDetail) ? System.IO.File.ReadAllLines(lFileSyncDetail) : new String[0];
             // The sync file is read as three lines: address, user name and password. Only a file
             // that holds all three turns gNetwork on.
-            if (lReadEndLines.Count() > 2)
+            if (lSyncLines.Count() > 2)
             {
-                lObj.gIpAddress = lReadEndLines[0].ToString();
-                lObj.gUserName = lReadEndLines[1].ToString();
-                lObj.gPassword = lReadEndLines[2].ToString();
+                lObj.gIpAddress = lSyncLines[0].ToString();
+                lObj.gUserName = lSyncLines[1].ToString();
+                lObj.gPassword = lSyncLines[2].ToString();
                 lObj.gNetwork = true;
             }
             else
@@ -178,16 +178,16 @@ namespace DalvaTix
         /// </summary>
         public void CreateTransLog(String message, String lFileName = "")
         {
-            String lFileName1 = AppDomain.CurrentDomain.BaseDirectory.ToString().Trim() + "\\TransPeriodLog";
+            String lDir = AppDomain.CurrentDomain.BaseDirectory.ToString().Trim() + "\\TransPeriodLog";
             try
             {
-                if (!System.IO.Directory.Exists(lFileName1))
+                if (!System.IO.Directory.Exists(lDir))
                 {
-                    System.IO.Directory.CreateDirectory(lFileName1);
+                    System.IO.Directory.CreateDirectory(lDir);
                 }
                 StreamWriter sw;
                 StackTrace stackTrace = new StackTrace();
-                sw = new StreamWriter(lFileName1 + "\\TransLogFile.txt", true);
+                sw = new StreamWriter(lDir + "\\TransLogFile.txt", true);
                 sw.WriteLine(DateTime.Now.ToString() + " : \n\t" + message + Environment.NewLine + "\n-------------------------------------------------------------------------------\n");
                 sw.Flush();
                 sw.Close();
@@ -416,7 +416,6 @@ namespace DalvaTix
                 {
                     lstatusCode = Convert.ToInt32(webResp.StatusCode);
                     StreamReader sr = new StreamReader(webResp.GetResponseStream());
-                    String StatusDescr = webResp.StatusCode.ToString();
                     Response = sr.ReadToEnd().Trim();
                     sr.Close();
                 }
@@ -487,7 +486,6 @@ namespace DalvaTix
                 {
                     lObj.mStatusCodeOrd = Convert.ToInt32(webResp.StatusCode);
                     StreamReader sr = new StreamReader(webResp.GetResponseStream());
-                    String StatusDescr = webResp.StatusCode.ToString();
                     lObj.mStrResponseOrd = sr.ReadToEnd().Trim();
                     // When a non-200 reply has an empty body, the status name (for example
                     // "NotFound") is stored so callers never get an empty string for a failure.
@@ -664,7 +662,6 @@ namespace DalvaTix
                 {
                     lObj.mStatusCodeInv = Convert.ToInt32(webResp.StatusCode);
                     StreamReader sr = new StreamReader(webResp.GetResponseStream());
-                    String StatusDescr = webResp.StatusCode.ToString();
                     lObj.mStrResponseInv = sr.ReadToEnd().Trim();
                     if (lObj.mStatusCodeInv != 200 && lObj.mStrResponseInv == "")
                     {
@@ -801,8 +798,7 @@ namespace DalvaTix
         /// <returns></returns>
         public bool ValidateRemoteCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
-            bool result = sslPolicyErrors == SslPolicyErrors.None;
-            return result;
+            return sslPolicyErrors == SslPolicyErrors.None;
         }
 
         /// <summary>
@@ -854,7 +850,7 @@ namespace DalvaTix
             try
             {
                 using (WebClient client = new WebClient())
-                using (var SdfClient = client.OpenRead("http://www.google.com"))
+                using (var stream = client.OpenRead("http://www.google.com"))
                 {
                     return true;
                 }
@@ -1073,7 +1069,7 @@ namespace DalvaTix
         {
             try
             {
-                String lTodir = lObj.mDir;
+                String lLogDir = lObj.mDir;
                 List<String> lFileList = new List<string>();
                 String[] StrSearchPattern;
                 System.DateTime dtCreate, dtUpdate;
@@ -1085,7 +1081,7 @@ namespace DalvaTix
                 StrSearchPattern = new[] { "*.json", "*.txt" };
 
                 foreach (var ext in StrSearchPattern)
-                    lFileList.AddRange(Directory.GetFiles(lTodir, "*" + ext, SearchOption.AllDirectories).ToList());
+                    lFileList.AddRange(Directory.GetFiles(lLogDir, "*" + ext, SearchOption.AllDirectories).ToList());
 
                 foreach (var item in lFileList)
                 {
