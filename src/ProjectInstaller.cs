@@ -64,21 +64,15 @@ namespace DalvaTix
         /// </summary>
         public string GetServiceName()
         {
-            string returnValue = string.Empty;
             try
             {
-                Assembly co = Assembly.GetAssembly(typeof(ProjectInstaller));
-                string q = co.Location;
-                Configuration config;
-                config = System.Configuration.ConfigurationManager.OpenExeConfiguration(q);
-                returnValue = config.AppSettings.Settings["ServiceName"].Value.ToString();
-
-                return returnValue;
+                Assembly assembly = Assembly.GetAssembly(typeof(ProjectInstaller));
+                Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(assembly.Location);
+                return config.AppSettings.Settings["ServiceName"].Value.ToString();
             }
             catch (Exception)
             {
-                string returnValue2 = "EsWhatsAppService";
-                return returnValue2;
+                return "EsWhatsAppService";
             }
 
 
