@@ -683,9 +683,9 @@ namespace DalvaTix
         public void DownLoadWhatsAppOrders()
         {
             String lQryTxt = "";
-            string lTempTable1 = "zzTmpDownWaAppPOrder";
-            string lTempTable1C = "zzTmpDownWaAppPOrderC";
-            string lTempTable2 = "zzTmpDownAllOrder";
+            string lTempOrderDetails = "zzTmpDownWaAppPOrder";
+            string lTempOrders = "zzTmpDownWaAppPOrderC";
+            string lTempReceivedOrders = "zzTmpDownAllOrder";
 
             string pReadPOrderUrl = lObj.gFillRacksWhatsAppUrl + "/purchaseorders";
             string pReadPOrderUrlDetail = lObj.gFillRacksWhatsAppUrl + "/purchaseorderdetails";
@@ -705,8 +705,8 @@ namespace DalvaTix
                         // An empty list returns before any work table is created. The finally
                         // block still drops the work tables by name.
                         if (ldtOrders.Rows.Count == 0) return;
-                        Ordlib.DropTable(lTempTable1C);
-                        Ordlib.DropTable(lTempTable2);
+                        Ordlib.DropTable(lTempOrders);
+                        Ordlib.DropTable(lTempReceivedOrders);
                         // These columns are removed so that the remaining DataTable columns line
                         // up with the work table built below, which the bulk insert maps by its
                         // select. The firm code, buyer name, total and date are therefore not
@@ -718,25 +718,25 @@ namespace DalvaTix
                         // select ... into with where 1 > 2 copies only the column layout of
                         // whatsAppOrderCount, creating an empty work table with matching types.
                         Ordsqf.ExecuteQuery("select top 1 [purchaseorder_number] ,[purchaseorder_buyercode] ,[purchaseorder_salesmancode],[purchaseorder_amount] ,[purchaseorder_gstamount] ,[purchaseorder_sellernote]"
-                                             + " into " + lTempTable1C + " from whatsAppOrderCount with(nolock) where 1 >2");
-                        Ordsqf.SqlBulkInsert(ldtOrders, "dbo." + lTempTable1C, "select top 1 * from " + lTempTable1C);
+                                             + " into " + lTempOrders + " from whatsAppOrderCount with(nolock) where 1 >2");
+                        Ordsqf.SqlBulkInsert(ldtOrders, "dbo." + lTempOrders, "select top 1 * from " + lTempOrders);
                         // Orders whose buyer code has no acm altercode are discarded here. Orders
                         // with a null buyer code are kept.
-                        Ordsqf.ExecuteQuery("delete zz from " + lTempTable1C + " zz with(nolock) left join acm a with(nolock) on a.Altercode = zz.purchaseorder_buyercode where a.Altercode is null and zz.purchaseorder_buyercode is not null");
+                        Ordsqf.ExecuteQuery("delete zz from " + lTempOrders + " zz with(nolock) left join acm a with(nolock) on a.Altercode = zz.purchaseorder_buyercode where a.Altercode is null and zz.purchaseorder_buyercode is not null");
                         // This snapshot is taken before already-known orders are removed. It is
                         // used later to report every received order that now exists in
                         // PorderCount, including orders booked in earlier cycles.
-                        Ordsqf.ExecuteQuery("select * into " + lTempTable2 + " from " + lTempTable1C);
+                        Ordsqf.ExecuteQuery("select * into " + lTempReceivedOrders + " from " + lTempOrders);
                         // Orders already stored under the same number and buyer are removed from
                         // the work table, so a header that the platform sends again is not
                         // inserted twice.
-                        lQryTxt = @"delete zz from whatsAppOrderCount w inner join " + lTempTable1C + " zz on w.purchaseorder_number=zz.purchaseorder_number and w.purchaseorder_buyercode = zz.purchaseorder_buyercode";
+                        lQryTxt = @"delete zz from whatsAppOrderCount w inner join " + lTempOrders + " zz on w.purchaseorder_number=zz.purchaseorder_number and w.purchaseorder_buyercode = zz.purchaseorder_buyercode";
                         Ordsqf.ExecuteQuery(lQryTxt);
-                        ldtOrders = Ordsqf.ExecuteDataTable("select * from " + lTempTable1C);
+                        ldtOrders = Ordsqf.ExecuteDataTable("select * from " + lTempOrders);
                         if (ldtOrders.Rows.Count > 0)
                         {
                             lQryTxt = @"insert into whatsAppOrderCount ([purchaseorder_number] ,[purchaseorder_buyercode] ,[purchaseorder_salesmancode],[purchaseorder_amount] ,[purchaseorder_gstamount] ,[purchaseorder_date], [purchaseorder_sellernote])"
-                                         + "select [purchaseorder_number] ,[purchaseorder_buyercode] ,[purchaseorder_salesmancode],[purchaseorder_amount] ,[purchaseorder_gstamount] ,'" + DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss") + "' as [purchaseorder_date], [purchaseorder_sellernote] from " + lTempTable1C;
+                                         + "select [purchaseorder_number] ,[purchaseorder_buyercode] ,[purchaseorder_salesmancode],[purchaseorder_amount] ,[purchaseorder_gstamount] ,'" + DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss") + "' as [purchaseorder_date], [purchaseorder_sellernote] from " + lTempOrders;
                             Ordsqf.ExecuteQuery(lQryTxt);
                         }
 
@@ -750,7 +750,7 @@ namespace DalvaTix
                                 // This return also skips UpdateOrderInPorder, so headers stored
                                 // above wait for a later cycle that does return details.
                                 if (ldtOrderDetails.Rows.Count == 0) return;
-                                Ordlib.DropTable(lTempTable1);
+                                Ordlib.DropTable(lTempOrderDetails);
                                 ldtOrderDetails.Columns.Remove("purchaseorderdetail_productname");
                                 ldtOrderDetails.Columns.Remove("purchaseorderdetail_gstrate");
                                 ldtOrderDetails.Columns.Remove("purchaseorderdetail_category");
@@ -771,16 +771,16 @@ namespace DalvaTix
 
                                 Ordsqf.ExecuteQuery("select top 1 [purchaseorder_number] ,[purchaseorder_buyercode]"
                                                 + ",[purchaseorder_productcode],[purchaseorder_quantity] ,[purchaseorder_freequantity] ,[purchaseorder_mrprate]"
-                                                + ",  [purchaseorder_sellrate],[purchaseorder_scheme],[purchaseorder_sellernote] into " + lTempTable1 + " from whatsAppOrder with(nolock) where 1 >2");
-                                Ordsqf.SqlBulkInsert(ldtOrderDetails, "dbo." + lTempTable1, "select top 1 * from " + lTempTable1);
-                                Ordsqf.ExecuteQuery("delete zz from " + lTempTable1 + " zz with(nolock) left join acm a with(nolock) on a.Altercode = zz.purchaseorder_buyercode where a.Altercode is null and zz.purchaseorder_buyercode is not null");
+                                                + ",  [purchaseorder_sellrate],[purchaseorder_scheme],[purchaseorder_sellernote] into " + lTempOrderDetails + " from whatsAppOrder with(nolock) where 1 >2");
+                                Ordsqf.SqlBulkInsert(ldtOrderDetails, "dbo." + lTempOrderDetails, "select top 1 * from " + lTempOrderDetails);
+                                Ordsqf.ExecuteQuery("delete zz from " + lTempOrderDetails + " zz with(nolock) left join acm a with(nolock) on a.Altercode = zz.purchaseorder_buyercode where a.Altercode is null and zz.purchaseorder_buyercode is not null");
 
                                 // Detail lines are de-duplicated per order: if any line of an
                                 // order already exists, all incoming lines for that order number
                                 // and buyer are dropped.
-                                lQryTxt = @"delete zz from whatsAppOrder w inner join " + lTempTable1 + " zz on w.purchaseorder_number=zz.purchaseorder_number and w.purchaseorder_buyercode = zz.purchaseorder_buyercode";
+                                lQryTxt = @"delete zz from whatsAppOrder w inner join " + lTempOrderDetails + " zz on w.purchaseorder_number=zz.purchaseorder_number and w.purchaseorder_buyercode = zz.purchaseorder_buyercode";
                                 Ordsqf.ExecuteQuery(lQryTxt);
-                                ldtOrderDetails = Ordsqf.ExecuteDataTable("select * from " + lTempTable1);
+                                ldtOrderDetails = Ordsqf.ExecuteDataTable("select * from " + lTempOrderDetails);
                                 if (ldtOrderDetails.Rows.Count > 0)
                                 {
                                     lQryTxt = @"insert into  whatsAppOrder ([purchaseorder_number] ,[purchaseorder_buyercode] "
@@ -788,7 +788,7 @@ namespace DalvaTix
                                                + ", [purchaseorder_sellrate],[purchaseorder_scheme],[purchaseorder_sellernote])"
                                                + "select [purchaseorder_number] ,[purchaseorder_buyercode] "
                                                + ",[purchaseorder_productcode],[purchaseorder_quantity] ,[purchaseorder_freequantity] ,[purchaseorder_mrprate]"
-                                               + ", [purchaseorder_sellrate],[purchaseorder_scheme],[purchaseorder_sellernote] from " + lTempTable1;
+                                               + ", [purchaseorder_sellrate],[purchaseorder_scheme],[purchaseorder_sellernote] from " + lTempOrderDetails;
                                     Ordsqf.ExecuteQuery(lQryTxt);
                                 }
 
@@ -800,7 +800,7 @@ namespace DalvaTix
                                 // only logged, so a failed post is not retried until the platform
                                 // sends the order again.
                                 DataTable poUpd_ltemp = Ordsqf.ExecuteDataTable("select p.CustOrdNo as purchaseorder_ordernumber,'Processed' as purchaseorder_status,'1' as purchaseorder_erpreceived from PorderCount p with(nolock) "
-                                                                           + " inner join " + lTempTable2 + " zz on P.CustOrdNo=zz.purchaseorder_number ");
+                                                                           + " inner join " + lTempReceivedOrders + " zz on P.CustOrdNo=zz.purchaseorder_number ");
                                 if (poUpd_ltemp.Rows.Count > 0)
                                 {
                                     string JSONresult;
@@ -833,9 +833,9 @@ namespace DalvaTix
             {
                 // The finally block always drops all three work tables, whichever branch returned
                 // or threw.
-                Ordlib.DropTable(lTempTable1C);
-                Ordlib.DropTable(lTempTable1);
-                Ordlib.DropTable(lTempTable2);
+                Ordlib.DropTable(lTempOrders);
+                Ordlib.DropTable(lTempOrderDetails);
+                Ordlib.DropTable(lTempReceivedOrders);
             }
 
         }
