@@ -775,7 +775,7 @@ namespace DalvaTix
 
         public void AlterDataType(string lTable, string oldType, string newType)
         {
-            string Q = @"declare @Sql nvarchar(max)=N'';
+            string lQuery = @"declare @Sql nvarchar(max)=N'';
                             select @Sql+='ALTER TABLE ' + OBJECT_NAME(o.object_id) +
                             ' ALTER COLUMN ' + c.name + ' " + (newType ?? "").Replace("'", "''") + @" ' + CASE WHEN c.is_nullable = 0 THEN 'NOT NULL;' ELSE 'NULL;' END
                             from sys.objects o inner join sys.columns c on o.object_id = c.object_id                            
@@ -783,7 +783,7 @@ namespace DalvaTix
                             where o.object_id=object_id('" + (lTable ?? "").Replace("'", "''") + "')  and t.name='" + (oldType ?? "").Replace("'", "''") + @"';
                             Print @Sql; Exec Sp_executesql @Sql;
                             ";
-            ExecuteQuery(Q);
+            ExecuteQuery(lQuery);
         }
 
         public bool CheckTableExist(string lTableName, string lTableType = "T")

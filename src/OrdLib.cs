@@ -615,8 +615,8 @@ namespace DalvaTix
                             // the receiving template maps by position.
                             for (var i = 0; i < keys.Count; i++)
                             {
-                                var ss = keys.ElementAt(i);
-                                WriteParameter(reqStream, boundary, "var" + Convert.ToString(i + 1), pairs[ss]);
+                                var key = keys.ElementAt(i);
+                                WriteParameter(reqStream, boundary, "var" + Convert.ToString(i + 1), pairs[key]);
                             }
                         }
                         else
@@ -643,8 +643,8 @@ namespace DalvaTix
                             WriteParameter(reqStream, boundary, "varCount", pairs.Count.ToString().Trim());
                             for (var i = 0; i < keys.Count; i++)
                             {
-                                var ss = keys.ElementAt(i);
-                                WriteParameter(reqStream, boundary, "var" + Convert.ToString(i + 1), pairs[ss]);
+                                var key = keys.ElementAt(i);
+                                WriteParameter(reqStream, boundary, "var" + Convert.ToString(i + 1), pairs[key]);
                             }
                         }
                         else
