@@ -171,13 +171,18 @@ public sealed class ServiceRun : IDisposable
         }
     }
 
-    /// <summary>Stops the service as its host does (SIGTERM to the process in the lock file).</summary>
+    /// <summary>Stops the service as its host does (SIGTERM to the process in the lock file).
+    /// mono-service loses a signal that comes before it waits for one, so it is sent each second.</summary>
     public void Stop()
     {
         if (!File.Exists(Lock)) return;
         int pid = ProcessId;
-        Process.Start("kill", pid.ToString())!.WaitForExit();
-        Until(() => !Alive(pid), "the service to end", 20);
+        Until(() =>
+        {
+            Process.Start("kill", pid.ToString())!.WaitForExit();
+            Thread.Sleep(1000);
+            return !Alive(pid);
+        }, "the service to end", 20);
         File.Delete(Lock);
     }
 
